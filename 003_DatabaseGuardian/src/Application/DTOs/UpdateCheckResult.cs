@@ -1,0 +1,5 @@
+using EvveVik.Application.Services;
+
+namespace EvveVik.Application.DTOs;
+
+public sealed record UpdateCheckResult(bool HasUpdate, UpdateManifest? Manifest, string Message);

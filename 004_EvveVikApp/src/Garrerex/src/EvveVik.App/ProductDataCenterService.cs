@@ -1,0 +1,24 @@
+namespace EvveVik.App;
+
+public sealed partial class ProductDataCenterService
+{
+    private sealed partial record RawProduct(
+        string ProductCode,
+        string Barcode,
+        string Name,
+        string Specification,
+        string Unit,
+        decimal PurchasePrice,
+        decimal RetailPrice,
+        decimal MemberPrice,
+        decimal PackQuantity,
+        long BrandOriginCode,
+        string CategoryCode,
+        string CounterCode,
+        string SupplierCode,
+        string ShelfLife,
+        string Mnemonic,
+        string MaterialDescription,
+        bool IsStopped,
+        DateTime? ModifiedAt);
+}
