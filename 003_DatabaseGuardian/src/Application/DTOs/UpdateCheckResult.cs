@@ -1,4 +1,3 @@
-using EvveVik.Application.Services;
 
 namespace EvveVik.Application.DTOs;
 

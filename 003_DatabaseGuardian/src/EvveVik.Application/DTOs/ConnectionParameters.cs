@@ -6,6 +6,7 @@ public enum AuthenticationMode
 {
     Windows = 0,
     SqlServer = 1,
+    WindowsAuthentication = Windows,
 }
 
 /// <summary>

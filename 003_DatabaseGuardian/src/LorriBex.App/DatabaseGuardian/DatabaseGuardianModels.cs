@@ -18,5 +18,10 @@ public enum DatabaseGuardianRecoveryHostUpgradeAction
     /// <summary>
     /// 拒绝恢复
     /// </summary>
-    Reject = 2
+    Reject = 2,
+
+    /// <summary>
+    /// 同 <see cref="Reject"/>（管理器里的叫法）
+    /// </summary>
+    Refuse = Reject
 }

@@ -145,8 +145,8 @@ public sealed class BackupFileGuardianEngine : IDisposable
                 ReleaseAllLocks();
                 return new BackupFileGuardianSnapshot(
                     nowUtc,
-                    IsPaused: true,
-                    IsScanComplete: true,
+                    Paused: true,
+                    ScanComplete: true,
                     Array.Empty<ProtectedBackupFile>(),
                     0,
                     Array.Empty<string>());

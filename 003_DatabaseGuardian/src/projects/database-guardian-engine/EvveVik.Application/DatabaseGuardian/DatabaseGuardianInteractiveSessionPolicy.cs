@@ -2,9 +2,19 @@ using System.Collections.Generic;
 
 namespace EvveVik.Application.DatabaseGuardian;
 
+/// <summary>WTS_CONNECTSTATE_CLASS 的取值（策略按它判断会话）。</summary>
 public enum DatabaseGuardianInteractiveSessionState
 {
+    Active,
+    Connected,
+    ConnectQuery,
+    Shadow,
     Disconnected,
+    Idle,
+    Listen,
+    Reset,
+    Down,
+    Init,
     LocalActive,
     RemoteActive,
     Other

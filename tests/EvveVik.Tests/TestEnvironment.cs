@@ -1,0 +1,13 @@
+using System.Runtime.CompilerServices;
+
+namespace EvveVik.Tests;
+
+internal static class TestEnvironment
+{
+    /// <summary>UserSettingsStore 的文件路径在类型加载时定下：先把 Linux 的用户数据目录指到临时目录，不碰真实的家目录。</summary>
+    [ModuleInitializer]
+    internal static void Initialize() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("evvevik-tests-").FullName);
+
+    internal static string TempDirectory() => Directory.CreateTempSubdirectory("evvevik-").FullName;
+}
