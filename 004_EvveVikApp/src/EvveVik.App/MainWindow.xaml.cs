@@ -19,8 +19,6 @@ namespace EvveVik.App;
 
 public partial class MainWindow : Window
 {
-    private readonly HashSet<int> _launchingSoftwareIds = [];
-
     private async Task LaunchSoftwareAsync(MainViewModel vm, SoftwareLauncher item)
     {
         if (!_launchingSoftwareIds.Add(item.Id)) return;
@@ -372,8 +370,6 @@ public partial class MainWindow : Window
         }
         new PermissionSettingsWindow { Owner = this, DataContext = vm }.ShowDialog();
     }
-
-    private int _dailyBackupStarted;
 
     private async Task EnsureDailyBackupAsync(MainViewModel vm)
     {

@@ -235,9 +235,9 @@ public partial class MainWindow : Window
         }
     }
 
-    private void RestoreFromTray(bool bringToFront = true)
+    private void RestoreFromTray(bool activateAfterRestore = true)
     {
-        if (bringToFront)
+        if (activateAfterRestore)
         {
             Show();
             if (WindowState == WindowState.Minimized)

@@ -81,8 +81,8 @@ public partial class MainWindow : Window
     private const int WmHotKey = 786;
     private const uint InputMouse = 0u;
     private const uint InputKeyboard = 1u;
-    private const uint MouseLeftDown = 2u;
-    private const uint MouseLeftUp = 4u;
+    private const uint MouseEventLeftDown = 2u;
+    private const uint MouseEventLeftUp = 4u;
     private const uint KeyEventKeyUp = 2u;
     private const uint KeyEventUnicode = 4u;
 

@@ -302,22 +302,26 @@ public partial class MainWindow
 
     private async Task EditSoftwareLauncherAsync(MainViewModel vm, SoftwareLauncher? item, string? path = null)
     {
-        if (item is null)
-        {
-            item = new SoftwareLauncher { Name = path is null ? "收银软件" : Path.GetFileNameWithoutExtension(path), Path = path ?? "" };
-            vm.SoftwareLaunchers.Add(item);
-            SoftwareLaunchersGrid.SelectedItem = item;
-        }
-        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "程序或快捷方式|*.lnk;*.exe" };
+        // 拖入或选择的快捷方式先读出目标程序、启动目录和参数（参数常为位置店号）
+        var droppedShortcut = path is not null && path.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase);
+        var (target, workingDirectory, arguments) = droppedShortcut
+            ? await ResolveShortcutWithTimeoutAsync(path!, TimeSpan.FromSeconds(3))
+            : (path ?? "", path is null ? "" : Path.GetDirectoryName(path) ?? "", "");
+        var dialog = new SoftwareLauncherEditWindow(item, vm.EmployeeNumber,
+            vm.Stores.Select(x => x.StoreNumber).ToArray(), vm.SelectedStore?.StoreNumber ?? 1, droppedShortcut,
+            path is null ? null : target, workingDirectory,
+            path is null ? null : Path.GetFileNameWithoutExtension(path), arguments) { Owner = this };
         if (dialog.ShowDialog() != true) return;
-        item.Path = dialog.FileName;
-        item.Name = Path.GetFileNameWithoutExtension(dialog.FileName);
-        item.IconPath = IconExtractor.IsIconFile(dialog.FileName) ? dialog.FileName : "";
-        item.IsAvailable = File.Exists(Environment.ExpandEnvironmentVariables(dialog.FileName));
-        vm.SaveSoftwareLaunchers();
-        SoftwareLaunchersGrid.Items.Refresh();
-        if (vm.NeedsPalmSoftwareSync && item.IsAuthorized)
-            await vm.AuthorizeAndSendPalmSoftwareAsync();
-        await vm.TrySyncLicenseSoftwareAsync();
+        try
+        {
+            await vm.SaveSoftwareLauncherAsync(item, dialog.LauncherName, dialog.TargetPath, dialog.WorkingDirectory,
+                dialog.StoreNumber, dialog.UseStoreArgument, dialog.AutoLogin, dialog.LoginEmployee, dialog.LoginPassword,
+                dialog.WaitMilliseconds);
+            await _labelProgramSync.ConfigureAsync(vm);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "保存失败", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 }
