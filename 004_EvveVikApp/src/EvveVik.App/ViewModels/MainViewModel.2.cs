@@ -14,17 +14,9 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvveVik.Application.LegacySql;
-using EvveVik.Infrastructure.Dws;
-using EvveVik.App.Services;
 using LegacySqlConnection=EvveVik.Application.LegacySql.SqlConnection;
 using LegacySqlTransaction=EvveVik.Application.LegacySql.SqlTransaction;
 using LegacySqlCommand=EvveVik.Application.LegacySql.SqlCommand;
-using dbo=EvveVik.Infrastructure.LegacyDb.dbo;
-using dws=EvveVik.Infrastructure.Dws.dws;
-using dwp=EvveVik.Infrastructure.Dws.dwp;
-using EntityResolutionResult=EvveVik.Infrastructure.Dws.EntityResolutionResult;
-using WorkOrderContext=EvveVik.Infrastructure.Dws.WorkOrderContext;
-using EvveVik.Infrastructure.LegacyDb;
 using Microsoft.Win32;
 using WinFormsDialogResult=System.Windows.Forms.DialogResult;
 using WinFormsFolderBrowserDialog=System.Windows.Forms.FolderBrowserDialog;
@@ -32,7 +24,7 @@ namespace EvveVik.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private async Task<IReadOnlyList<LabelFormatFileRecord>> GetDeployedLabelProgramFilesAsync(CancellationToken token)
+    public async Task<IReadOnlyList<LabelFormatFileRecord>> GetSharedLabelFormatFilesAsync(CancellationToken token = default)
     {
         await using var connection = await OpenCurrentConnectionAsync(token);
         await using (var syncCheck = new LegacySqlCommand(

@@ -1,14 +1,9 @@
 using System.Data.Common;
 using CommunityToolkit.Mvvm.ComponentModel;
 using EvveVik.App.Collections;
-using EvveVik.Application.DataExchange;
 using EvveVik.Application.DTOs;
-using EvveVik.Application.Common;
-using EvveVik.Application.Installation;
 using EvveVik.Application.Interfaces;
 using EvveVik.Application.LegacySql;
-using EvveVik.Infrastructure.Connection;
-using EvveVik.Infrastructure.Importing;
 
 namespace EvveVik.App.ViewModels;
 

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using EvveVik.App.Collections;
-using EvveVik.App.Windows;
 using EvveVik.Application;
 using EvveVik.Application.DTOs;
 using EvveVik.Application.LegacySql;
@@ -52,7 +51,7 @@ public partial class MainViewModel
             _connectionParameters = parameters;
             IsConnected = true;
             IsLoggedIn = true;
-            await LoadGlobalPermissionsAsync(connection, cancellationToken);
+            await EnsureGlobalSettingsTableAsync(connection, cancellationToken);
             await LoadBasicOptionsAsync(cancellationToken);
             StatusMessage = $"工号 {EmployeeNumber} 登录成功";
             IsLoginVisible = false;
@@ -261,9 +260,9 @@ public partial class MainViewModel
         try
         {
             var options = new ImportExecutionOptions(
-                 ParseOptionalNumber(SupplierNumber),
-                 ParseOptionalNumber(CategoryCode),
-                 ParseOptionalNumber(CounterCode),
+                 ParseLeadingNumber(SupplierNumber),
+                 ParseLeadingNumber(CategoryCode),
+                 ParseLeadingNumber(CounterCode),
                  BulkBarcodeCode.Trim(),
                 ImportNewProductOrder,
                 ImportPricePermissionCode,

@@ -8,7 +8,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Net.Sockets;
 using EvveVik.Application.DTOs;
-using EvveVik.Application.Import;
 using EvveVik.Application.LegacySql;
 using Convert = System.Convert;
 using SqlCommand = EvveVik.Application.LegacySql.SqlCommand;
@@ -18,7 +17,7 @@ namespace EvveVik.App.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    private async Task RunDatabaseMaintenanceAsync(int operation, DateTime? queryDate, long? saleNumber, long? returnNumber, CancellationToken token)
+    public async Task RunDatabaseMaintenanceAsync(int operation, DateTime? queryDate, long? saleNumber, long? returnNumber, CancellationToken token = default)
     {
         if (_connectionParameters == null) throw new InvalidOperationException("数据库未连接。");
         ExternalResults.Clear();

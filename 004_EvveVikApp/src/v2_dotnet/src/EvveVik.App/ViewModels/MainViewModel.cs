@@ -1,22 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Windows;
-using EvveVik.Application.Candidates;
 using EvveVik.Application.DTOs;
-using EvveVik.Infrastructure.Access;
-using EvveVik.Application.Categories;
-using EvveVik.Application.Catalog;
-using EvveVik.Application.Diagnostics;
-using EvveVik.Application.Configuration;
-using EvveVik.Application.Imports;
-using EvveVik.Application.Mappings;
-using EvveVik.Application.Monitoring;
-using EvveVik.Application.Modules;
-using EvveVik.Application.Persistence;
-using EvveVik.Application.Products;
-using EvveVik.Application.Purchases;
-using EvveVik.Application.Service;
-using EvveVik.Application.ShippingRules;
 using EvveVik.Domain;
 using Microsoft.Win32;
 using System;
@@ -29,7 +14,7 @@ namespace EvveVik.App.ViewModels;
 
 public partial class MainViewModel
 {
-    private async Task CheckAllDataFieldRisksAsync(CancellationToken token)
+    public async Task ScanOverflowRisksAsync(CancellationToken token = default)
     {
         if (_connectionParameters is null)
         {
@@ -86,7 +71,7 @@ public partial class MainViewModel
                         {
                             double max = reader.IsDBNull(0) ? 0 : reader.GetDouble(0);
                             double sum = reader.IsDBNull(1) ? 0 : reader.GetDouble(1);
-                            double capacity = NumericCapacity(c.Type, c.Precision, c.Scale);
+                            double capacity = GetNumericTypeMaximum(c.Type, c.Precision, c.Scale);
                             if (capacity > 0 && max >= capacity * 0.8)
                             {
                                 risks.Add($"数值接近上限：{c.Table}.{c.Column}  最大值 {max:0.######} / {capacity:0.######}（{max * 100.0 / capacity:0.0}%）");

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using EvveVik.Application;
 using EvveVik.Application.LegacySql;
 using EvveVik.Infrastructure;
-using EvveVik.Infrastructure.Security;
 using MessageBox = System.Windows.MessageBox;
 
 namespace EvveVik.App.ViewModels;

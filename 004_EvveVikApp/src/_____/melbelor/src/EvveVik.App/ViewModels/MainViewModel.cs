@@ -20,6 +20,13 @@ public partial class MainViewModel : ObservableObject
     private IEmployeeLoginService _loginService;
     private UserSettingsStore _settingsStore;
     private IUpdateService _updateService;
+    private ISolnetixConnectionFactory SolnetixDiscoveryService => _connectionFactory;
+    private ISolnetixConnectionFactory bkw => _connectionFactory;
+    private IEmployeeLoginService SolnetixLookupService => _loginService;
+    private IBasicDataImportService SolnetixImportService => _importService;
+    private IBasicDataImportService bky => _importService;
+    private IImportFileReader ExcelImportReader => _fileReader;
+    private UserSettingsStore LocalSettingsStore => _settingsStore;
     private int _ipScanRunning;
     private readonly List<string> _allSuppliers = new();
     private readonly List<string> _allCategories = new();
@@ -53,14 +60,14 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private int updateProgress;
     [ObservableProperty] private string updateButtonText = "检查更新";
     [ObservableProperty] private UpdateManifest? availableUpdate;
-    private bool lastLoginWasCredentialError;
-    private ImportKind selectedImportKind;
-    private ImportPlan? currentPlan;
+    [ObservableProperty] private bool lastLoginWasCredentialError;
+    [ObservableProperty] private ImportKind selectedImportKind;
+    [ObservableProperty] private ImportPlan? currentPlan;
     private ConnectionParameters? _connectionParameters;
     private bool _isProbingStores;
-    private bool showingImportedRows;
-    private bool canExecuteImport;
-    private bool currentFileImported;
+    [ObservableProperty] private bool showingImportedRows;
+    [ObservableProperty] private bool canExecuteImport;
+    [ObservableProperty] private bool currentFileImported;
     private bool canUndoLastImport;
     private readonly Dictionary<string, string> _globalPermissions = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, bool> _employeePermissions = new(StringComparer.OrdinalIgnoreCase);
@@ -113,14 +120,14 @@ public partial class MainViewModel : ObservableObject
     internal ConnectionParameters GetBackupConnectionParameters()
         => _connectionParameters ?? throw new InvalidOperationException("当前数据库连接参数不可用，请重新登录后设置自动备份。");
 
-    private static void WriteConnectionLog(string stage, string? server, string? database, string? user, Exception? exception = null, string? detail = null)
+    private static void WriteConnectionLog(string stage, string? server, string? database, string? user, Exception? exception = null, string? additional = null)
     {
         try
         {
             var text = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] 阶段={stage}\r\n" +
                        $"服务器={server ?? ""}\r\n数据库={database ?? ""}\r\n账号={user ?? ""}\r\n" +
                        $"系统={Environment.OSVersion}; 程序={typeof(MainViewModel).Assembly.GetName().Version}\r\n";
-            if (!string.IsNullOrWhiteSpace(detail)) text += $"说明={detail}\r\n";
+            if (!string.IsNullOrWhiteSpace(additional)) text += $"说明={additional}\r\n";
             if (exception is System.Data.OleDb.OleDbException oleDbException)
                 text += $"OLEDB错误码={oleDbException.ErrorCode}; 错误数={oleDbException.Errors.Count}\r\n";
             if (exception is not null) text += $"完整异常={exception}\r\n";
