@@ -1,6 +1,5 @@
 using System.Security.Principal;
 using System.ComponentModel;
-using EvveVik.App.Services;
 
 using System.IO.Compression;
 using System.Diagnostics;
@@ -456,9 +455,9 @@ internal static partial class DatabaseGuardianManager
                     DateTimeOffset.UtcNow - staleAfter,
                     service,
                     status,
-                    expectDpapiProtection: true,
-                    allowRecentSessionBeforeService: true,
-                    expectMirrorHealth: true);
+                    requireSecurityHardened: true,
+                    allowAuthenticatedPause: true,
+                    allowProtectionScanWarning: true);
                 return true;
             }
             catch (Exception exception) when (

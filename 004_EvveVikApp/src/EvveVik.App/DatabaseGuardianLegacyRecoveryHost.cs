@@ -1,4 +1,3 @@
-using EvveVik.Services;
 
 namespace EvveVik.App;
 

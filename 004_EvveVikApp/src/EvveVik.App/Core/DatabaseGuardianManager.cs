@@ -286,7 +286,7 @@ internal static partial class DatabaseGuardianManager
         var signalPath = ValidateSystemMaintenanceFilePath(
             launch.GoSignalPath,
             "go.signal",
-            allowDirectory: false);
+            mustExist: false);
         using var stream = new FileStream(
             signalPath,
             FileMode.CreateNew,
@@ -307,7 +307,7 @@ internal static partial class DatabaseGuardianManager
             var signalPath = ValidateSystemMaintenanceFilePath(
                 launch.GoSignalPath,
                 "go.signal",
-                allowDirectory: false);
+                mustExist: false);
             var expectedHelperPath = Path.Combine(
                 Path.GetDirectoryName(signalPath)
                 ?? throw new InvalidDataException("SYSTEM 维护信号没有有效目录。"),
@@ -536,7 +536,7 @@ internal static partial class DatabaseGuardianManager
             resultPath = ValidateSystemMaintenanceFilePath(
                 resultPath,
                 "result.json",
-                allowDirectory: false);
+                mustExist: false);
         }
         catch (Exception ex)
         {

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
-using System.ServiceProcess;
 using System.Windows;
 
 namespace EvveVik.App;
@@ -33,8 +32,8 @@ internal static partial class DatabaseGuardianManager
                 TryDelete(DatabaseGuardianRuntimePaths.RecoveryStatusPath);
                 TryDelete(DatabaseGuardianRuntimePaths.RecoveryStatusAuthenticationPath);
                 independentBaseline=DateTimeOffset.UtcNow;ServiceSnapshot? liveRecovery=TryQueryNamedService("LanletoSolnetixDatabaseGuardianRecovery")??throw new InvalidOperationException("独立恢复服务不存在。");
-                if(liveRecovery.State==ServiceControllerStatus.Running){if(liveRecovery.ProcessId==sourceProcessId||!RunningRecoveryServiceMatchesHost(liveRecovery,previous,out _)){RunSc(["stop","LanletoSolnetixDatabaseGuardianRecovery"],false);WaitForNamedServiceState("LanletoSolnetixDatabaseGuardianRecovery",ServiceControllerStatus.Stopped,TimeSpan.FromSeconds(30));liveRecovery=TryQueryNamedService("LanletoSolnetixDatabaseGuardianRecovery")??throw new InvalidOperationException("独立恢复服务在停止后消失。");}}else if(liveRecovery.State!=ServiceControllerStatus.Stopped)liveRecovery=WaitForNamedServiceRunningOrStopped("LanletoSolnetixDatabaseGuardianRecovery",TimeSpan.FromSeconds(30));
-                if(liveRecovery.State==ServiceControllerStatus.Stopped){StartLockedRecoveryService(previous);WaitForNamedServiceState("LanletoSolnetixDatabaseGuardianRecovery",ServiceControllerStatus.Running,TimeSpan.FromSeconds(30));}
+                if(liveRecovery.State==ServiceState.Running){if(liveRecovery.ProcessId==sourceProcessId||!RunningRecoveryServiceMatchesHost(liveRecovery,previous,out _)){RunSc(["stop","LanletoSolnetixDatabaseGuardianRecovery"],false);WaitForNamedServiceState("LanletoSolnetixDatabaseGuardianRecovery",ServiceState.Stopped,TimeSpan.FromSeconds(30));liveRecovery=TryQueryNamedService("LanletoSolnetixDatabaseGuardianRecovery")??throw new InvalidOperationException("独立恢复服务在停止后消失。");}}else if(liveRecovery.State!=ServiceState.Stopped)liveRecovery=WaitForNamedServiceRunningOrStopped("LanletoSolnetixDatabaseGuardianRecovery",TimeSpan.FromSeconds(30));
+                if(liveRecovery.State==ServiceState.Stopped){StartLockedRecoveryService(previous);WaitForNamedServiceState("LanletoSolnetixDatabaseGuardianRecovery",ServiceState.Running,TimeSpan.FromSeconds(30));}
                 ApplyLockedServiceSecurityAndVerify("LanletoSolnetixDatabaseGuardianRecovery");ApplyLockedRuntimeSecurityAndVerify();VerifyRecoveryServiceConfigurationAndFailurePolicy(previous);var recoveryAfterRollback=TryQueryNamedService("LanletoSolnetixDatabaseGuardianRecovery")??throw new InvalidOperationException("旧恢复宿主启动后服务消失。");if(recoveryAfterRollback.ProcessId==sourceProcessId||!RunningRecoveryServiceMatchesHost(recoveryAfterRollback,previous,out _))throw new InvalidDataException("旧恢复宿主没有以不同 PID 和精确签名路径接管。");
             }
             WaitForIndependentRecoveryHeartbeat(independentBaseline,TimeSpan.FromSeconds(40),previous,2);
@@ -58,7 +57,7 @@ internal static partial class DatabaseGuardianManager
                 {
                     using var fallbackLock=AcquireMaintenanceTransactionLock(TimeSpan.FromSeconds(5));
                     RewriteAndLockRecoveryServiceConfiguration(previous);VerifyRecoveryServiceConfigurationAndFailurePolicy(previous);
-                    if(TryQueryNamedService("LanletoSolnetixDatabaseGuardianRecovery")?.State==ServiceControllerStatus.Stopped)StartLockedRecoveryService(previous);
+                    if(TryQueryNamedService("LanletoSolnetixDatabaseGuardianRecovery")?.State==ServiceState.Stopped)StartLockedRecoveryService(previous);
                     ApplyLockedServiceSecurityAndVerify("LanletoSolnetixDatabaseGuardianRecovery");
                 }catch{}
             }
@@ -211,7 +210,7 @@ internal static partial class DatabaseGuardianManager
         var decision=EvveVik.Application.DatabaseGuardian.DatabaseGuardianRecoveryHostUpgradePolicy.Evaluate(previous.Sequence,previous.Hash,candidate.Sequence,candidate.Hash);
         if(decision.Action==EvveVik.Application.DatabaseGuardian.DatabaseGuardianRecoveryHostUpgradeAction.NoChange)
         {
-            TryDeleteRecoveryHostGenerationDirectory(candidate.DirectoryPath,expectLkg:false);return false;
+            TryDeleteRecoveryHostGenerationDirectory(candidate.DirectoryPath,allowStaging:false);return false;
         }
         if(decision.Action==EvveVik.Application.DatabaseGuardian.DatabaseGuardianRecoveryHostUpgradeAction.Refuse)throw new InvalidDataException(decision.Reason);
         WriteRecoveryHostUpgradeJournal(new DatabaseGuardianRecoveryHostUpgradeJournal(2,request.RequestNonce,DateTimeOffset.UtcNow,DateTimeOffset.UtcNow.AddMinutes(12),previous.ExecutablePath,previous.Hash,previous.Sequence,previous.Envelope,previousLkg.Manifest.GenerationId,previousLkg.Manifest.ConfigurationSha256,previousLkg.Manifest.ConfigurationAuthenticationSha256,candidate.ExecutablePath,candidate.Hash,candidate.Sequence,candidate.Envelope,string.Empty,string.Empty,string.Empty,"Prepared",0,default,0,default,string.Empty,string.Empty),expectLkg:true);
