@@ -1,6 +1,5 @@
 using EvveVik.App.ViewModels;
 using EvveVik.Application.ProductCenter;
-using EvveVik.Application.Sales;
 using EvveVik.Application.LegacySql;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -53,7 +52,7 @@ public sealed partial class ProductDataCenterService
     {
         await EnsureTablesAsync(cn, token);
         var columns = await GetColumnsAsync(cn, "jsptab", token);
-        string Column(string name, string fallback = "''") => columns.Contains(name) ? "j." + Bracket(name) : fallback;
+        string Column(string name, string fallback = "''") => columns.Contains(name) ? "j." + BusinessDashboardService.Q(name) : fallback;
         string material = columns.Contains("cpcz") ? "j.[cpcz]" : Column("hw");
         string sql = $@"SELECT {Column("sx#")} ProductCode,{Column("tm")} Barcode,{Column("na")} ProductName,{Column("gg")} Specification,{Column("dw")} Unit,{Column("jj","0")} PurchasePrice,{Column("lsj","0")} RetailPrice,{Column("dj","0")} MemberPrice,{Column("hz","0")} PackQuantity,{Column("ppcd","0")} BrandOriginCode,{Column("dl")} CategoryCode,{Column("xg")} CounterCode,{Column("hs")} SupplierCode,{Column("ddh","0")} ShelfLife,{Column("z0")} Mnemonic,{material} MaterialDescription,{Column("bzt","0")} SaleStatus,{Column("xgt","NULL")} ModifiedAt FROM jsptab j WITH(NOLOCK) WHERE LTRIM(RTRIM(CONVERT(varchar(40),{Column("tm")})))<>'' AND LTRIM(RTRIM(CONVERT(varchar(40),{Column("sx#")})))<>LTRIM(RTRIM(CONVERT(varchar(40),{Column("tm")})))";
         var raw = new List<RawProduct>();

@@ -1,6 +1,4 @@
-using EvveVik.Application.Services;
 using EvveVik.Domain;
-using EvveVik.Infrastructure.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;

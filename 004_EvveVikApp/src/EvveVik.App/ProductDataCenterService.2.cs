@@ -9,6 +9,13 @@ namespace EvveVik.App;
 
 public sealed partial class ProductDataCenterService : IDisposable
 {
+    /// <summary>共享资料下载：按主界面当前连接打开数据库，再走手工刷新。</summary>
+    public Task<string> DownloadSharedSnapshotAsync(ViewModels.MainViewModel vm, string databaseId, CancellationToken cancellationToken = default, IProgress<string>? progress = null)
+        => RefreshSharedSnapshotManuallyAsync(new SqlConnectionOptions(vm.OpenCurrentConnectionAsync), databaseId, progress, cancellationToken);
+
+    /// <summary>所有连接、门禁都是静态或按次打开，无需释放。</summary>
+    public void Dispose() { }
+
     /// <summary>
     /// 手工刷新：旧共享缓存（任何 v4）+ 未下完（增量）→ 全量重下；不改 jsptab。
     /// </summary>

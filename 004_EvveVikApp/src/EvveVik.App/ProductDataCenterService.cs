@@ -2,10 +2,6 @@ using System.Net.Http;
 using System.Text.Json;
 using EvveVik.Application.LegacySql;
 using EvveVik.Application.DTOs;
-using EvveVik.Application.Enterprise;
-using EvveVik.Application.Extras;
-using EvveVik.Application.Operations;
-using EvveVik.Application.Stores;
 using EvveVik.App.ViewModels;
 using EvveVik.Domain.Enums;
 

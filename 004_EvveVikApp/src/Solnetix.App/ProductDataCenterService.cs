@@ -43,34 +43,6 @@ public sealed partial class ProductDataCenterService
 
     private static readonly TimeSpan PlatformRequestSpacing = TimeSpan.FromSeconds(3);
 
-    private sealed partial record RawProduct
-    {
-        public RawProduct(string ProductCode, string Barcode, string Name, string Specification,
-            string Unit, decimal PurchasePrice, decimal RetailPrice, decimal MemberPrice, decimal PackQuantity,
-            long BrandOriginCode, string CategoryCode, string CounterCode, string SupplierCode, string ShelfLife,
-            string Mnemonic, string MaterialDescription, bool IsStopped, DateTime? ModifiedAt)
-        {
-            this.ProductCode = ProductCode;
-            this.Barcode = Barcode;
-            this.Name = Name;
-            this.Specification = Specification;
-            this.Unit = Unit;
-            this.PurchasePrice = PurchasePrice;
-            this.RetailPrice = RetailPrice;
-            this.MemberPrice = MemberPrice;
-            this.PackQuantity = PackQuantity;
-            this.BrandOriginCode = BrandOriginCode;
-            this.CategoryCode = CategoryCode;
-            this.CounterCode = CounterCode;
-            this.SupplierCode = SupplierCode;
-            this.ShelfLife = ShelfLife;
-            this.Mnemonic = Mnemonic;
-            this.MaterialDescription = MaterialDescription;
-            this.IsStopped = IsStopped;
-            this.ModifiedAt = ModifiedAt;
-        }
-    }
-
     private sealed record DownloadState(string Generation, string ServerTimeUtc, long ChangeId, bool SnapshotReady);
 
     private sealed record DatabaseLoad(int Connections, int Active, int Blocked);

@@ -37,6 +37,7 @@ public partial class ProductDataCenterControl : UserControl
     {
         _vm = vm;
         _maintenanceMode = maintenanceMode;
+        (ProductSupplierBox.ItemsSource, ProductCategoryBox.ItemsSource, ProductCounterBox.ItemsSource) = (vm.Suppliers, vm.Categories, vm.Counters);
         await using var cn = await vm.OpenCurrentConnectionAsync();
         var registration = await new DatabaseRegistrationService().LoadAsync(cn, vm.StoreName);
         _databaseId = registration.DatabaseId;

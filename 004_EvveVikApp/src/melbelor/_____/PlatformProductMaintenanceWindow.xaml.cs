@@ -28,7 +28,7 @@ public partial class PlatformProductMaintenanceWindow : Window
         SessionText.Text = $"维护人员：{_session.EmployeeName}　企业：{_session.CompanyName}";
         try
         {
-            await ProductPanel.InitializeAsync(_vm, useSharedSource: true);
+            await ProductPanel.InitializeAsync(_vm, maintenanceMode: true);
         }
         catch (Exception error)
         {

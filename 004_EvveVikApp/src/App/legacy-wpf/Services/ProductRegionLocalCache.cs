@@ -21,8 +21,8 @@ internal static class ProductRegionLocalCache
         try
         {
             await using var stream = File.OpenRead(CachePath);
-            var values = await JsonSerializer.DeserializeAsync<Dictionary<string, CustomerRegion>>(stream, cancellationToken: token) ??
-                         new Dictionary<string, CustomerRegion>(StringComparer.OrdinalIgnoreCase);
+            var values = new Dictionary<string, CustomerRegion>(StringComparer.OrdinalIgnoreCase);
+            foreach (var pair in await JsonSerializer.DeserializeAsync<Dictionary<string, CustomerRegion>>(stream, cancellationToken: token) ?? []) values[pair.Key] = pair.Value;
             return values.TryGetValue(databaseId.Trim(), out var region) ? region : Empty();
         }
         catch (JsonException) { return Empty(); }
@@ -41,7 +41,7 @@ internal static class ProductRegionLocalCache
                 try
                 {
                     await using var input = File.OpenRead(CachePath);
-                    values = await JsonSerializer.DeserializeAsync<Dictionary<string, CustomerRegion>>(input, cancellationToken: token) ?? values;
+                    foreach (var pair in await JsonSerializer.DeserializeAsync<Dictionary<string, CustomerRegion>>(input, cancellationToken: token) ?? []) values[pair.Key] = pair.Value;
                 }
                 catch (JsonException) { }
             }

@@ -2,9 +2,7 @@ using System.Globalization;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
-using EvveVik.Application.Abstractions;
 using EvveVik.Application.LegacySql;
-using EvveVik.Application.Offline;
 using EvveVik.App.ViewModels;
 
 namespace EvveVik.App;
@@ -86,6 +84,9 @@ public sealed partial class ProductDataCenterService
             if (conn is not null) await conn.DisposeAsync();
         }
     }
+
+    /// <summary>在后台启动每日低负载同步循环（凌晨安静时段上传）；不等待、不抛错。</summary>
+    public Task TryNightSyncAsync(MainViewModel vm, string databaseId) => MaybeAutoSyncAsync(vm, databaseId);
 
     /// <summary>按 24 小时后台同步商品；失败静默，不阻塞盘点。</summary>
     public async Task MaybeAutoSyncAsync(MainViewModel vm, string databaseId)

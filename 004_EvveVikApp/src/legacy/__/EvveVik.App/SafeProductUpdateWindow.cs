@@ -11,7 +11,7 @@ public sealed class SelectableProductChange
         Caption = change.Caption;
         LocalValue = change.LocalValue;
         PlatformValue = change.PlatformValue;
-        IsSelected = string.IsNullOrWhiteSpace(change.LocalValue) || change.LocalValue == "0";
+        IsSelected = string.IsNullOrWhiteSpace(change.LocalValue) || change.LocalValue is "0" or "本地为空";
     }
 
     public string Key { get; }

@@ -6,6 +6,8 @@ namespace EvveVik.App;
 
 public sealed partial class ProductDataCenterService
 {
+    private Task<bool> IsDatabaseQuietAsync(SqlConnection cn, bool saveSample, CancellationToken token = default) => PreflightDataCentreLoadAsync(cn, token, saveSample);
+
     private async Task<bool> PreflightDataCentreLoadAsync(SqlConnection cn, CancellationToken token, bool saveSample)
     {
         DatabaseLoad load;
