@@ -319,7 +319,7 @@ sealed class CategoryBackupService
     private static long Number(JsonElement x, params string[] names)
     {
         foreach (var n in names)
-            if (x.ValueKind == JsonValueKind.Object && x.TryGetProperty(n, out var v) && (v.TryGetInt64(out var i) || long.TryParse(v.ToString(), out i))) return i;
+            if (x.ValueKind == JsonValueKind.Object && x.TryGetProperty(n, out var v) && (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var i) || long.TryParse(v.ToString(), out i))) return i;
         return 0;
     }
 

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using EvveVik.Application.Labels;
 
 namespace EvveVik.App;
 
@@ -48,7 +47,7 @@ public partial class LabelTemplatePreviewWindow : Window
                 });
                 continue;
             }
-            if (item.Kind == Fr3PreviewKind.Barcode)
+            if (item.Kind == Fr3PreviewKind.BarCode)
             {
                 var barcode = new Canvas { Width = width, Height = height, ClipToBounds = true };
                 for (double bar = 1; bar < width - 1; bar += 5)

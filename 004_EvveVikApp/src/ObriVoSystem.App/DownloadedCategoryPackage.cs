@@ -1,5 +1,4 @@
 using System.Text.Json;
-using EvveVik.Application.Data;
 
 namespace EvveVik.App;
 

@@ -1,7 +1,15 @@
 using System.IO.Compression;
-using EvveVik.Application.Labels;
 
 namespace EvveVik.App;
+
+/// <summary>标签预览控件的种类。</summary>
+public enum Fr3PreviewKind
+{
+    Text,
+    Line,
+    BarCode,
+    Picture
+}
 
 public sealed record Fr3PreviewItem(
     Fr3PreviewKind Kind,

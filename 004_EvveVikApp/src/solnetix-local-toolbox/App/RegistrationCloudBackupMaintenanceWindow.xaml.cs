@@ -113,7 +113,7 @@ public partial class RegistrationCloudBackupMaintenanceWindow : Window
 
     private static long Number(JsonElement x, params string[] names)
     {
-        foreach (var name in names) if (x.TryGetProperty(name, out var value) && (value.TryGetInt64(out var number) || long.TryParse(value.ToString(), out number))) return number;
+        foreach (var name in names) if (x.TryGetProperty(name, out var value) && (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) || long.TryParse(value.ToString(), out number))) return number;
         return 0;
     }
 

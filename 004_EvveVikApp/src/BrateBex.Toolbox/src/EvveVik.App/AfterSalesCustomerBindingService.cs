@@ -455,7 +455,7 @@ public sealed class AfterSalesCustomerBindingService
         foreach (var name in names)
         {
             if (node.TryGetProperty(name, out var value) &&
-                (value.TryGetInt64(out var number) || long.TryParse(value.ToString(), out number)))
+                (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) || long.TryParse(value.ToString(), out number)))
             {
                 return number;
             }
