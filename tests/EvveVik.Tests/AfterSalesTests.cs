@@ -112,6 +112,27 @@ public class AfterSalesTests
         }
     }
 
+    [Fact]
+    public void LabelSyncTakesRealFilesOfItsRootEvenUnderATempFolder()
+    {
+        var root = Path.Combine(TestEnvironment.TempDirectory(), "Temp", "标签打印");
+        foreach (var name in new[] { "格式/价签.fr3", "Print.exe", "~$价签.fr3", "价签.fr3.jwsync.tmp", "cache/x.fr3", "格式/temp/y.fr3" })
+        {
+            var path = Path.Combine(root, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, name);
+        }
+
+        var synced = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+            .Where(x => !LabelProgramSyncService.IsTransient(root, x))
+            .Select(x => LabelProgramSyncService.NormalizeRelative(root, x)).Order(StringComparer.Ordinal);
+
+        Assert.Equal(["Print.exe", "格式/价签.fr3"], synced);
+        Assert.True(LabelProgramSyncService.IsInsideRoot(root, Path.Combine(root, "格式", "新.fr3")));
+        Assert.False(LabelProgramSyncService.IsInsideRoot(root, root));
+        Assert.False(LabelProgramSyncService.IsInsideRoot(root, Path.GetFullPath(Path.Combine(root, "..", "外.fr3"))));
+    }
+
     private static byte[] Gzip(byte[] data)
     {
         using var memory = new MemoryStream();

@@ -119,7 +119,7 @@ public partial class CategoryBackupWindow : Window
                 NoteText.Text.Trim());
             StatusText.Text = result.Duplicate
                 ? "平台已有相同校验值备份，未重复新增。"
-                : $"上传成功，平台版本 {result.Result.Version}。";
+                : $"上传成功，平台版本 {result.Item.Version}。";
             await RefreshAsync();
         }
         catch (Exception ex)

@@ -101,7 +101,7 @@ internal sealed class LabelProgramSyncService : IDisposable
 
     private void OnChanged(object sender, FileSystemEventArgs e)
     {
-        if (IsTransient(e.FullPath)) return;
+        if (IsTransient(((FileSystemWatcher)sender).Path, e.FullPath)) return;
         var next = new CancellationTokenSource();
         var old = Interlocked.Exchange(ref _changeDelay, next);
         old?.Cancel(); old?.Dispose();
@@ -140,7 +140,7 @@ internal sealed class LabelProgramSyncService : IDisposable
                 SaveState(); StartWatcher(root); return;
             }
             var localPaths = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
-                .Where(x => !IsTransient(x)).ToArray();
+                .Where(x => !IsTransient(root, x)).ToArray();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var file in localPaths)
             {
@@ -280,9 +280,9 @@ internal sealed class LabelProgramSyncService : IDisposable
         return Convert.ToHexString(hash);
     }
 
-    private static string NormalizeRelative(string root, string file) => Path.GetRelativePath(root, file).Replace('\\', '/');
+    internal static string NormalizeRelative(string root, string file) => Path.GetRelativePath(root, file).Replace('\\', '/');
 
-    private static bool IsInsideRoot(string fullRoot, string fullPath)
+    internal static bool IsInsideRoot(string fullRoot, string fullPath)
     {
         var rel = Path.GetRelativePath(fullRoot, fullPath);
         if (rel == "." || Path.IsPathRooted(rel)) return false;
@@ -290,12 +290,12 @@ internal sealed class LabelProgramSyncService : IDisposable
     }
     private static string Text(System.Data.Common.DbDataReader r, int i) => Convert.ToString(r.GetValue(i))?.Trim() ?? string.Empty;
 
-    private static bool IsTransient(string path)
+    internal static bool IsTransient(string root, string path)
     {
         var name = Path.GetFileName(path);
         if (name.EndsWith(".jwsync.tmp", StringComparison.OrdinalIgnoreCase) ||
             name.StartsWith("~$", StringComparison.OrdinalIgnoreCase)) return true;
-        return path.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+        return Path.GetRelativePath(root, path).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
             .Any(x => x.Equals("temp", StringComparison.OrdinalIgnoreCase)
                    || x.Equals("cache", StringComparison.OrdinalIgnoreCase));
     }
@@ -305,8 +305,8 @@ internal sealed class LabelProgramSyncService : IDisposable
         try
         {
             _state = File.Exists(StatePath)
-                ? JsonSerializer.Deserialize<Dictionary<string, LocalState>>(File.ReadAllText(StatePath))
-                  ?? new(StringComparer.OrdinalIgnoreCase)
+                ? new(JsonSerializer.Deserialize<Dictionary<string, LocalState>>(File.ReadAllText(StatePath))
+                  ?? [], StringComparer.OrdinalIgnoreCase)
                 : new(StringComparer.OrdinalIgnoreCase);
         }
         catch { _state = new(StringComparer.OrdinalIgnoreCase); }
