@@ -29,7 +29,7 @@ internal sealed class BusinessDashboardService
         return new DashboardReport(periodType, from, to, report, alerts.Count);
     }
 
-    private static (DateTime From, DateTime To, DateTime PreviousFrom) Range(string type, DateTime date)
+    internal static (DateTime From, DateTime To, DateTime PreviousFrom) Range(string type, DateTime date)
     {
         date = date.Date;
         if (type == "周报") { var from = date.AddDays(-(((int)date.DayOfWeek + 6) % 7)); return (from, from.AddDays(7), from.AddDays(-7)); }
@@ -42,7 +42,7 @@ internal sealed class BusinessDashboardService
     {
         async Task<HashSet<string>> Cols(string table)
         { await using var cmd=new SqlCommand("SELECT c.name FROM sysobjects o JOIN syscolumns c ON o.id=c.id WHERE o.xtype='U' AND o.name=@t",cn);cmd.Parameters.AddWithValue("@t",table);await using var rd=await cmd.ExecuteReaderAsync(token);var set=new HashSet<string>(StringComparer.OrdinalIgnoreCase);while(await rd.ReadAsync(token))set.Add(Convert.ToString(rd.GetValue(0))??"");return set; }
-        var p=await Cols("jsptab"); var inv=await Cols("");
+        var p=await Cols("jsptab"); var inv=await Cols("jkcxtab");
         return new(Pick(p,"商品分类","dl","fl","lq","c1","lc"),Pick(p,"商品柜组","xg","gz","gzh","jg"),Pick(p,"商品货商","hs","hs#","bx#","ghs","gys"),
             Pick(inv,"库存商品","ks#","sp#","sx#"),Pick(inv,"库存数量","yl","sl","kcsl"),Pick(p,"商品成本","jj","htj","dj"));
     }
@@ -62,7 +62,7 @@ internal sealed class BusinessDashboardService
         return (sales,cost,gross,Math.Max(0,gross-sales),Convert.ToInt32(rd.GetValue(3),CultureInfo.InvariantCulture));
     }
 
-    private sealed record ProductMetric(long Code,string Name,long Category,long Counter,long Supplier,decimal Quantity,decimal Sales,decimal Cost,decimal StockQty,decimal StockCost,DateTime? LastSale)
+    internal sealed record ProductMetric(long Code,string Name,long Category,long Counter,long Supplier,decimal Quantity,decimal Sales,decimal Cost,decimal StockQty,decimal StockCost,DateTime? LastSale)
     { public decimal Margin=>Sales-Cost; public decimal MarginRate=>Sales==0?0:Margin/Sales*100; public decimal DailySales=>Quantity/30; public decimal StockDays=>DailySales>0?StockQty/DailySales:(StockQty>0?9999:0); public decimal Turnover=>StockCost>0?Cost/StockCost:0; public decimal CrossRatio=>MarginRate/100*Turnover; }
     private static async Task<List<ProductMetric>> ReadProductsAsync(SqlConnection cn,Schema s,DateTime from,DateTime to,int storeNo,CancellationToken token){
         string sql=$@"SELECT p.[sx#],RTRIM(ISNULL(p.na,'')),ISNULL(p.{Q(s.ProductCategory)},0),ISNULL(p.{Q(s.ProductCounter)},0),ISNULL(p.{Q(s.ProductSupplier)},0),
@@ -99,7 +99,7 @@ WHERE ISNULL(x.qty,0)<>0 OR ISNULL(k.stockqty,0)<>0";
       if(gross>0&&discount/gross*100>c.DiscountPercent)alerts.Add($"折扣异常：折扣率 {discount/gross*100:N2}%");
       return alerts;}
 
-    private static string BuildReport(string type,DateTime from,DateTime to,(decimal,decimal,decimal,decimal,int) n,(decimal,decimal,decimal,decimal,int) p,(decimal,decimal,decimal,decimal,int) y,List<ProductMetric> products,(Dictionary<long,string> Cat,Dictionary<long,string> Ctr,Dictionary<long,string> Sup) names,(List<(int Hour,decimal,int)> Hours,List<(int Week,decimal,int)> Weeks) time,List<string> alerts,DashboardConfig cfg)
+    internal static string BuildReport(string type,DateTime from,DateTime to,(decimal,decimal,decimal,decimal,int) n,(decimal,decimal,decimal,decimal,int) p,(decimal,decimal,decimal,decimal,int) y,List<ProductMetric> products,(Dictionary<long,string> Cat,Dictionary<long,string> Ctr,Dictionary<long,string> Sup) names,(List<(int Hour,decimal,int)> Hours,List<(int Week,decimal,int)> Weeks) time,List<string> alerts,DashboardConfig cfg)
     {
         string Rate(decimal a,decimal box)=>box==0?"--":$"{(a-box)/Math.Abs(box)*100:+0.00;-0.00;0.00}%";
         var sb=new StringBuilder().AppendLine($"佳为商超经营{type}  {from:yyyy-MM-dd} 至 {to.AddDays(-1):yyyy-MM-dd}").AppendLine(new string('=',70));

@@ -1,4 +1,5 @@
 using EvveVik.App.ViewModels;
+using ExcelDataReader;
 using Microsoft.Win32;
 using System.Data;
 using System.IO;
@@ -102,7 +103,7 @@ public partial class PackagingWindow : Window
 
         try
         {
-            var rows = await ViewModel.SearchPackagingProductsAsync(text, parentOnly: false, availableChildrenOnly: false);
+            var rows = await ViewModel.SearchPackagingProductsAsync(text, splitParentsOnly: false, splitCandidatesOnly: false);
 
             if (version != _parentSearchVersion)
                 return;
@@ -145,7 +146,7 @@ public partial class PackagingWindow : Window
 
         try
         {
-            var rows = await ViewModel.SearchPackagingProductsAsync(text, parentOnly: false, availableChildrenOnly: false);
+            var rows = await ViewModel.SearchPackagingProductsAsync(text, splitParentsOnly: false, splitCandidatesOnly: false);
 
             if (version != _childSearchVersion)
                 return;

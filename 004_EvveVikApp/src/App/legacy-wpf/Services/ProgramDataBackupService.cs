@@ -72,7 +72,10 @@ internal static class ProgramDataBackupService
         await using var transaction = await connection.BeginTransactionAsync(token);
         try
         {
-            foreach (var table in backup.Tables)
+            var order = RestoreOrder(backup.Tables.Select(x => x.Name));
+            var tables = order.Select(name => backup.Tables.First(x => x.Name == name)).ToList();
+            // 先按倒序清空（子表先删），再按顺序写回（父表先插），外键才不会挡住恢复
+            foreach (var table in Enumerable.Reverse(tables))
             {
                 if (!IsSafeName(table.Name)) throw new InvalidOperationException("备份中包含无效表名：" + table.Name);
                 await using var exists = new SqlCommand("SELECT COUNT(*) FROM sysobjects WHERE xtype='U' AND name=@name",
@@ -82,6 +85,9 @@ internal static class ProgramDataBackupService
                     throw new InvalidOperationException("当前数据库缺少表 " + table.Name + "，请先正常启动一次程序后再恢复。");
 
                 await new SqlCommand($"DELETE FROM [{table.Name}]", connection, transaction).ExecuteNonQueryAsync(token);
+            }
+            foreach (var table in tables)
+            {
                 var identity = table.Columns.Any(x => x.IsIdentity);
                 if (identity)
                     await new SqlCommand($"SET IDENTITY_INSERT [{table.Name}] ON", connection, transaction).ExecuteNonQueryAsync(token);
@@ -109,6 +115,10 @@ internal static class ProgramDataBackupService
         }
         catch { await transaction.RollbackAsync(token); throw; }
     }
+
+    /// <summary>写回顺序：本程序的外键子表都以父表名开头（JWImporterReceipt → JWImporterReceiptLine），按名字排序即父表在前。</summary>
+    internal static List<string> RestoreOrder(IEnumerable<string> tables) =>
+        tables.Order(StringComparer.OrdinalIgnoreCase).ToList();
 
     private static bool IsSafeName(string value) => value.StartsWith("JW", StringComparison.OrdinalIgnoreCase) &&
         value.All(c => char.IsLetterOrDigit(c) || c == '_');

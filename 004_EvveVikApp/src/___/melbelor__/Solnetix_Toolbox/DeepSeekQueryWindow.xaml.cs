@@ -79,7 +79,7 @@ public partial class DeepSeekQueryWindow : Window
     private void PrepareEmbeddedDocument()
     {
         _documentPath = Path.Combine(_dataDirectory, "佳为软件说明书.txt");
-        var resource = Application.GetResourceStream(new Uri("pack://application:,,,/Assets/佳为软件说明书.txt"))
+        var resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/佳为软件说明书.txt"))
             ?? throw new InvalidOperationException("程序内未找到佳为软件说明书。");
         using (resource.Stream)
         using (var target = File.Create(_documentPath))
