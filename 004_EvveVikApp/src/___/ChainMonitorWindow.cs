@@ -60,6 +60,13 @@ public partial class ChangeLogWindow : Window
     public ChangeLogWindow()
     {
         InitializeComponent();
+        // 更新日志来自主窗口视图模型检查到的新版本说明（UpdateManifest.ReleaseNotes）
+        Loaded += (_, _) =>
+        {
+            var update = (Owner?.DataContext as ViewModels.MainViewModel)?.AvailableUpdate;
+            LogText.Text = $"当前版本：{typeof(ChangeLogWindow).Assembly.GetName().Version?.ToString(3)}\n\n" +
+                (update is null ? "尚未发现新版本。" : $"新版本 {update.Version}：\n{update.ReleaseNotes}");
+        };
     }
 
     private void Close_Click(object sender, RoutedEventArgs e)
