@@ -201,6 +201,28 @@ public class GuardianTests
     }
 
     [Fact]
+    public async Task ReadStatus_NeverNull_SynthesisesMissingAndUnreadableStates()
+    {
+        var original = DatabaseGuardianRuntimePaths.RootDirectory;
+        try
+        {
+            DatabaseGuardianRuntimePaths.RootDirectory = TestEnvironment.TempDirectory();
+            Assert.Equal("数据库守护服务未安装", (await DatabaseGuardianManager.ReadStatusAsync()).Summary);
+            File.WriteAllText(DatabaseGuardianRuntimePaths.StatusPath, "{ broken");
+            var unreadable = await DatabaseGuardianManager.ReadStatusAsync();
+            Assert.Equal("无法读取守护状态", unreadable.State);
+            Assert.False(string.IsNullOrEmpty(unreadable.LastError));
+            File.WriteAllText(DatabaseGuardianRuntimePaths.StatusPath, """{"state":"守护运行中","protectedCount":2,"enabled":true}""");
+            var status = await DatabaseGuardianManager.ReadStatusAsync();
+            Assert.Equal((2, true), (status.ProtectedCount, status.Enabled));
+        }
+        finally
+        {
+            DatabaseGuardianRuntimePaths.RootDirectory = original;
+        }
+    }
+
+    [Fact]
     public void Log_RotatesBySize_AndSwallowsItsOwnErrors()
     {
         var original = DatabaseGuardianRuntimePaths.RootDirectory;

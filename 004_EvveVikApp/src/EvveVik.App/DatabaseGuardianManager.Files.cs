@@ -7,9 +7,9 @@ namespace EvveVik.App;
 /// <summary>守护管理器的文件安全：摘要、原子写入、重解析点检查与运行目录 ACL。</summary>
 internal static partial class DatabaseGuardianManager
 {
-    private static readonly SecurityIdentifier SystemSid = new(WellKnownSidType.LocalSystemSid, null);
-    private static readonly SecurityIdentifier AdministratorsSid = new(WellKnownSidType.BuiltinAdministratorsSid, null);
-    private static readonly SecurityIdentifier UsersSid = new(WellKnownSidType.BuiltinUsersSid, null);
+    private static SecurityIdentifier SystemSid => new(WellKnownSidType.LocalSystemSid, null);
+    private static SecurityIdentifier AdministratorsSid => new(WellKnownSidType.BuiltinAdministratorsSid, null);
+    private static SecurityIdentifier UsersSid => new(WellKnownSidType.BuiltinUsersSid, null);
 
     private const FileSystemRights WriteLikeRights =
         FileSystemRights.WriteData | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes |
