@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Http;
 using System.Windows;
 using EvveVik.App.ViewModels;
-using EvveVik.Infrastructure.Services;
 
 namespace EvveVik.App;
 

@@ -9,10 +9,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using EvveVik.App.ViewModels;
 using EvveVik.Application.DTOs;
-using EvveVik.Application.Import;
-using EvveVik.Application.LanCollaboration;
-using EvveVik.Application.Services;
-using EvveVik.Application.Updates;
 using Microsoft.Win32;
 
 namespace EvveVik.App;

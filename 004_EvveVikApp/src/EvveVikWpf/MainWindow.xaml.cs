@@ -15,7 +15,6 @@ using System.Windows.Media.Imaging;
 using EvveVik.App.ViewModels;
 using EvveVik.Application.ProcessTracking;
 using EvveVik.Infrastructure.Data;
-using Solnetix;
 using Microsoft.Win32;
 using QRCoder;
 using Brushes = System.Windows.Media.Brushes;

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
 using EvveVik.App.ViewModels;
-using EvveVik.Application.Services;
-using EvveVik.Infrastructure.Services;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
 namespace EvveVik.App;
@@ -64,6 +62,24 @@ public partial class MainWindow : Window
             : System.Windows.Visibility.Collapsed;
         if (queryMode)
             LargeAmountQueryDate.SelectedDate ??= DateTime.Today;
+    }
+
+    private async void RunLegacyMaintenance_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MainViewModel vm || LegacyMaintenanceOperation.SelectedItem is not System.Windows.Controls.ComboBoxItem item) return;
+        var operation = LegacyMaintenanceOperation.SelectedIndex;
+        long? saleNumber = null, returnNumber = null;
+        if (operation == 7)
+        {
+            var sale = PromptText("删除对冲的快速销售", "请输入销售单号：");
+            if (!sale.Ok || !long.TryParse(sale.Value, out var saleValue)) return;
+            var refund = PromptText("删除对冲的快速销售", "请输入对应的退货单号：");
+            if (!refund.Ok || !long.TryParse(refund.Value, out var refundValue)) return;
+            (saleNumber, returnNumber) = (saleValue, refundValue);
+        }
+        if (System.Windows.MessageBox.Show($"确认执行“{item.Content}”？", "数据库维护", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) != System.Windows.MessageBoxResult.Yes) return;
+        try { await vm.RunDatabaseMaintenanceAsync(operation, LargeAmountQueryDate.SelectedDate, saleNumber, returnNumber); }
+        catch (Exception ex) { System.Windows.MessageBox.Show(ex.Message, "处理失败"); }
     }
 
     private (bool Ok, string Value) PromptText(string title, string message, string defaultValue = "")

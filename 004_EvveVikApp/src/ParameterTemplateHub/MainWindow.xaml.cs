@@ -13,7 +13,6 @@ using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 using EvveVik.Application.DTOs;
 using EvveVik.Application.Interfaces;
-using EvveVik.Domain.Entities;
 using EvveVik.App.ViewModels;
 
 namespace EvveVik.App;

@@ -11,8 +11,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using EvveVik.App.ViewModels;
-using EvveVik.App.Services;
-using EvveVik.Infrastructure.Database;
 using Microsoft.Win32;
 
 namespace EvveVik.App;
