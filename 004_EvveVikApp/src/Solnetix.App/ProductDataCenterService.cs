@@ -57,7 +57,7 @@ public sealed partial class ProductDataCenterService
         return result;
     }
 
-    private static int Score(ProductUploadRow x)
+    internal static int Score(ProductUploadRow x)
     {
         int s = 20;
         if (!string.IsNullOrWhiteSpace(x.Name)) s += 22;
@@ -73,7 +73,7 @@ public sealed partial class ProductDataCenterService
         return Math.Min(100, s);
     }
 
-    private static int DataCompleteness(RawProduct x)
+    internal static int DataCompleteness(RawProduct x)
     {
         int score = 0;
         if (!string.IsNullOrWhiteSpace(x.Name)) score += 100;
@@ -86,7 +86,7 @@ public sealed partial class ProductDataCenterService
         return score;
     }
 
-    private static string Hash(ProductUploadRow x) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
+    internal static string Hash(ProductUploadRow x) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
         string.Join("|", x.Barcode, x.AuxiliaryBarcodes, x.Name, x.Specification, x.Unit,
             x.PackQuantity, x.Brand, x.Origin, x.ShelfLife, x.Mnemonic, x.MaterialDescription,
             x.RetailPrice, x.MemberPrice, x.IsStopped))));
@@ -227,7 +227,7 @@ public sealed partial class ProductDataCenterService
         }
     }
 
-    private static bool IsRateLimited(HttpStatusCode statusCode, string responseText) =>
+    internal static bool IsRateLimited(HttpStatusCode statusCode, string responseText) =>
         statusCode == HttpStatusCode.TooManyRequests ||
         responseText.Contains("请求过于频繁", StringComparison.OrdinalIgnoreCase) ||
         responseText.Contains("too many requests", StringComparison.OrdinalIgnoreCase);
@@ -235,7 +235,7 @@ public sealed partial class ProductDataCenterService
     /// <summary>
     /// 两端分别限速后仍可能遇到瞬时抖动。这里用受控退避替代无限 429 重试。
     /// </summary>
-    private static TimeSpan NormalizeRetryDelay(TimeSpan? serverDelay, int attempt)
+    internal static TimeSpan NormalizeRetryDelay(TimeSpan? serverDelay, int attempt)
     {
         TimeSpan delay = serverDelay ?? TimeSpan.FromSeconds(attempt switch
         {

@@ -2,7 +2,7 @@ namespace EvveVik.App;
 
 public sealed partial class ProductDataCenterService
 {
-    private sealed partial record RawProduct(
+    internal sealed partial record RawProduct(
         string ProductCode,
         string Barcode,
         string Name,
