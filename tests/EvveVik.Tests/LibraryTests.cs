@@ -105,6 +105,20 @@ public class LibraryTests
     }
 
     [Fact]
+    public async Task OpenReportsTheSqlClientErrorWhereOleDbIsMissingAndNeverFallsBackOnCancellation()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var connection = new SqlConnection($"Data Source=tcp:127.0.0.1,{port};Connect Timeout=2;Encrypt=False;", "Provider=SQLOLEDB;Data Source=127.0.0.1;");
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => connection.OpenAsync(new CancellationToken(true)));
+        if (!OperatingSystem.IsWindows())
+            await Assert.ThrowsAsync<Microsoft.Data.SqlClient.SqlException>(() => connection.OpenAsync());
+    }
+
+    [Fact]
     public void ParametersIndexerSetsTheValueOfAnAddedParameter()
     {
         var command = new SqlCommand("UPDATE t SET a=@barcode", new SqlConnection("", ""));

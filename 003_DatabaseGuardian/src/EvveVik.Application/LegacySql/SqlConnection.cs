@@ -29,19 +29,19 @@ public sealed class SqlConnection(string managedConnectionString, string legacyO
         catch (Exception ex) when (!cancellationToken.IsCancellationRequested && ex is not OperationCanceledException)
         {
             await managed.DisposeAsync();
-            var legacy = new OleDbConnection(legacyOleDbConnectionString);
+            OleDbConnection? legacy = null;
             try
             {
+                legacy = new OleDbConnection(legacyOleDbConnectionString);
                 await legacy.OpenAsync(cancellationToken);
             }
             catch (PlatformNotSupportedException)
             {
-                await legacy.DisposeAsync();
                 ExceptionDispatchInfo.Throw(ex);   // 非 Windows 没有 OLE DB：报原来的 SqlClient 错误
             }
             catch
             {
-                await legacy.DisposeAsync();
+                if (legacy is not null) await legacy.DisposeAsync();
                 throw;
             }
             Inner = legacy;
