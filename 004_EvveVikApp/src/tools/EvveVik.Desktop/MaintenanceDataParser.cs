@@ -11,3 +11,5 @@ internal sealed record DatabaseBackupSchedule(int Id, string DatabaseName, TimeS
 {
     public string Display => $"{BackupTime:hh\\:mm}  实例：{TargetServer}  数据库：{DatabaseName}  保留{RetentionDays}天  主目录：{BackupDirectory}" + (string.IsNullOrWhiteSpace(SecondaryDirectory) ? "" : "  → 第二目录：" + SecondaryDirectory + (DeleteSecondaryAfterCopy ? "（校验后删除副本）" : "")) + (TargetType == "SMB" ? "  → NAS：" + RemotePath : TargetType.StartsWith("S3", StringComparison.Ordinal) ? "  → 国内云：" + Bucket : "");
 }
+internal sealed record DatabaseFileInfo(string LogicalName, string PhysicalName, string FileType, long SizeMb, long UsedMb, long FreeMb);
+internal sealed record DataFileOptimizationPlan(DatabaseFileInfo File, int TargetMb, long ReserveMb, bool Recommended, string Summary);
