@@ -372,7 +372,7 @@ public partial class MainWindow : Window
     private static async Task CheckUpdateOnStartupAsync(MainViewModel vm)
     {
         try { await vm.CheckUpdateAsync(); }
-        catch { vm.UpdateButtonText = "检查曰"; }
+        catch { vm.UpdateButtonText = "检查更新"; }
     }
 
     private async void EmployeeInput_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
