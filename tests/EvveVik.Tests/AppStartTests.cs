@@ -109,7 +109,7 @@ public class AppStartTests
         using var resources = typeof(SelfUpdateHelper).Assembly.GetManifestResourceStream("EvveVik.App.g.resources")!;
         using var reader = new ResourceReader(resources);
         var entry = reader.Cast<DictionaryEntry>().Single(x =>
-            Uri.UnescapeDataString((string)x.Key).EndsWith("佳为供货商资料导入模板.xls", StringComparison.Ordinal));
+            string.Equals(Uri.UnescapeDataString((string)x.Key), "assets/佳为供货商资料导入模板.xls", StringComparison.OrdinalIgnoreCase));
         var path = Path.Combine(TestEnvironment.TempDirectory(), "模板.xls");
         await using (var file = File.Create(path)) ((Stream)entry.Value!).CopyTo(file);
 
