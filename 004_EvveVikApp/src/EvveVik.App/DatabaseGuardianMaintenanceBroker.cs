@@ -26,34 +26,8 @@ internal sealed class DatabaseGuardianMaintenanceBroker
         _onSecurityCommitted = onSecurityCommitted;
     }
 
-    public async Task RunAsync(CancellationToken cancellationToken)
-    {
-        while (!cancellationToken.IsCancellationRequested)
-        {
-            NamedPipeServerStream? pipe = null;
-            try
-            {
-                pipe = CreatePipe();
-                await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
-                var connected = pipe;
-                pipe = null;
-                _ = Task.Run(() => HandleClientAsync(connected, cancellationToken), CancellationToken.None);
-            }
-            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-            {
-                break;
-            }
-            catch (Exception exception)
-            {
-                DatabaseGuardianLog.Write("维护代理管道异常：" + exception.Message);
-                await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken).ConfigureAwait(false);
-            }
-            finally
-            {
-                pipe?.Dispose();
-            }
-        }
-    }
+    public Task RunAsync(CancellationToken cancellationToken) =>
+        DatabaseGuardianPauseCoordinator.RunPipeServerAsync(CreatePipe, HandleClientAsync, "维护代理管道异常：", cancellationToken);
 
     private static NamedPipeServerStream CreatePipe()
     {

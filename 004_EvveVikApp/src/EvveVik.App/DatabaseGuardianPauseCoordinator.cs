@@ -82,16 +82,28 @@ internal sealed class DatabaseGuardianPauseCoordinator
 
     public async Task RunAsync(CancellationToken cancellationToken)
     {
+        await RunPipeServerAsync(CreatePipe, HandleClientAsync, "临时关闭管道异常：", cancellationToken).ConfigureAwait(false);
+
+        EndPause(null);
+    }
+
+    /// <summary>命名管道服务端循环：每个连接交给 <paramref name="handleClient"/> 在后台处理；出错记日志，稍候再听。</summary>
+    internal static async Task RunPipeServerAsync(
+        Func<NamedPipeServerStream> createPipe,
+        Func<NamedPipeServerStream, CancellationToken, Task> handleClient,
+        string errorPrefix,
+        CancellationToken cancellationToken)
+    {
         while (!cancellationToken.IsCancellationRequested)
         {
             NamedPipeServerStream? pipe = null;
             try
             {
-                pipe = CreatePipe();
+                pipe = createPipe();
                 await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
                 var connected = pipe;
                 pipe = null;
-                _ = Task.Run(() => HandleClientAsync(connected, cancellationToken), CancellationToken.None);
+                _ = Task.Run(() => handleClient(connected, cancellationToken), CancellationToken.None);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
@@ -99,7 +111,7 @@ internal sealed class DatabaseGuardianPauseCoordinator
             }
             catch (Exception exception)
             {
-                DatabaseGuardianLog.Write("临时关闭管道异常：" + exception.Message);
+                DatabaseGuardianLog.Write(errorPrefix + exception.Message);
                 await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken).ConfigureAwait(false);
             }
             finally
@@ -107,8 +119,6 @@ internal sealed class DatabaseGuardianPauseCoordinator
                 pipe?.Dispose();
             }
         }
-
-        EndPause(null);
     }
 
     private static NamedPipeServerStream CreatePipe()
