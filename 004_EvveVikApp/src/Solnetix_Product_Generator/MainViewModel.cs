@@ -204,7 +204,7 @@ public partial class MainViewModel : ObservableObject
         return paths;
     }
 
-    private static string EncryptSharedPassword(string value)
+    internal static string EncryptSharedPassword(string value)
     {
         using var aes = Aes.Create();
         aes.Key = LauncherKey;

@@ -97,7 +97,7 @@ public partial class MainViewModel : ObservableObject
         Suppliers = new();
         Categories = new();
         Counters = new();
-        ImportKinds = Enum.GetValues<ImportKind>();
+        ImportKinds = Enum.GetValues<ImportKind>().Distinct().ToArray();
         PreviewRows = new();
         ImportedRows = new();
         SoftwareLaunchers = new();
