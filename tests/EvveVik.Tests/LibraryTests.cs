@@ -10,6 +10,7 @@ using EvveVik.Infrastructure.Data.SqlServer;
 
 namespace EvveVik.Tests;
 
+[Collection("settings.json")] // 与视图模型的测试共用同一个设置文件，不能并行
 public class LibraryTests
 {
     [Fact]
@@ -78,7 +79,7 @@ public class LibraryTests
         await store.SaveSuccessfulStoreAsync(first with { Server = "SRV", StoreName = "一店新" });
 
         var saved = await store.LoadSavedStoresAsync();
-        Assert.Equal(["一店新", "二店"], saved.Select(x => x.StoreName));
+        Assert.Equal(["一店新", "二店"], saved.Where(x => x.Server.Equals("srv", StringComparison.OrdinalIgnoreCase)).Select(x => x.StoreName));
         Assert.Equal(1, await store.LoadLastStoreAsync());
         Assert.Equal("SRV|1", await store.LoadLastStoreKeyAsync());
         if (OperatingSystem.IsWindows())

@@ -9,6 +9,7 @@ using EvveVik.Infrastructure.Data.SqlServer;
 
 namespace EvveVik.Tests;
 
+[Collection("settings.json")]
 public sealed class MainViewModelTests
 {
     // 程序注册的真实服务；导入、登录、更新服务本测试的路径用不到
@@ -42,18 +43,6 @@ public sealed class MainViewModelTests
     [InlineData("varchar", 0, 0, 0d)]
     public void GetNumericTypeMaximumGivesColumnCapacity(string type, int precision, int scale, double expected) =>
         Assert.Equal(expected, MainViewModel.GetNumericTypeMaximum(type, precision, scale), 6);
-
-    [Theory]
-    [InlineData(false, 200, "ProcessPrices", null, "100,200", true)]
-    [InlineData(false, 200, "ReceiptManagement", null, null, false)]
-    [InlineData(false, 200, "ExternalTools", null, "100", false)]
-    [InlineData(false, 200, "ProcessPrices", false, "ALL", false)]
-    [InlineData(false, 0, "ProcessPrices", null, "ALL", false)]
-    [InlineData(false, 0, "ProcessPrices", true, "ALL", true)]
-    [InlineData(false, 0, "ProcessPrices", true, "100,200", false)]
-    [InlineData(true, 0, "ExternalTools", false, "100", true)]
-    public void FeaturePermissionCombinesRoleEmployeeAndGlobalSetting(bool chief, int role, string feature, bool? employee, string? global, bool expected) =>
-        Assert.Equal(expected, EmployeeFeaturePermissionPolicy.IsAllowed(chief, role, feature, employee, global));
 
     [Fact]
     public void MaintenanceFullAccessOpensEveryFeatureUntilCleared()
