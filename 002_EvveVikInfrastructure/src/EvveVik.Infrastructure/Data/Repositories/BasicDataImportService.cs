@@ -127,6 +127,10 @@ public sealed class BasicDataImportService : IBasicDataImportService
     internal static long CodeOrDefault(IReadOnlyDictionary<string, string> values, string header, long fallback) =>
         long.TryParse(values.GetValueOrDefault(header)?.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var code) && code > 0 ? code : fallback;
 
+    /// <summary>列可写的字符数：nchar/nvarchar 字节数折半；text/ntext 的 16 只是指针长度，不限长（同 FitTextAsync）。</summary>
+    internal static int TextLimit(string type, int length) =>
+        type is "text" or "ntext" ? 0 : type is "nchar" or "nvarchar" && length > 0 ? length / 2 : length;
+
     internal static decimal Number(IReadOnlyDictionary<string, string> values, string header) =>
         decimal.TryParse(values.GetValueOrDefault(header)?.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var value) ? value : 0m;
 
@@ -286,7 +290,7 @@ public sealed class BasicDataImportService : IBasicDataImportService
             {
                 var type = Convert.ToString(reader.GetValue(1))?.Trim().ToLowerInvariant() ?? string.Empty;
                 var length = Convert.ToInt32(reader.GetValue(2), CultureInfo.InvariantCulture);
-                columns[Convert.ToString(reader.GetValue(0))!.Trim()] = (type, type is "nchar" or "nvarchar" && length > 0 ? length / 2 : length, Convert.ToInt32(reader.GetValue(3)) == 1);
+                columns[Convert.ToString(reader.GetValue(0))!.Trim()] = (type, TextLimit(type, length), Convert.ToInt32(reader.GetValue(3)) == 1);
             }
             if (columns.Count == 0) throw new InvalidOperationException($"当前数据库没有 {table} 表。");
             return new TableShape(table, columns);
