@@ -7,6 +7,13 @@ namespace EvveVik.Tests;
 public class BasicDataImportServiceTests
 {
     [Theory]
+    [InlineData("ntext", 16, 0)]      // text/ntext 不截断（原先截成 16 个字）
+    [InlineData("nvarchar", 80, 40)]
+    [InlineData("char", 30, 30)]
+    public void ImportTextLimitFollowsTheColumnType(string type, int length, int expected) =>
+        Assert.Equal(expected, BasicDataImportService.TextLimit(type, length));
+
+    [Theory]
     [InlineData(12, 120000, 120001)]   // 号段内还没有商品：MAX 取号段起点
     [InlineData(12, 120041, 120042)]
     public void ProductCodeContinuesInsideTheSupplierBlock(long supplier, long currentMax, long expected) =>
