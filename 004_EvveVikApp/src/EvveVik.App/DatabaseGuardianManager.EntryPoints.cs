@@ -10,8 +10,8 @@ namespace EvveVik.App;
 internal static partial class DatabaseGuardianManager
 {
     /// <summary>
-    /// 安装、修复或更新守护（含永久关闭）。已锁定的服务只经 LocalSystem 维护代理更新；
-    /// 首次安装或旧的未锁定服务以 UAC 提权运行本程序 --database-guardian-install。成功返回状态说明，失败抛出异常。
+    /// 安装、修复或更新守护（含永久关闭）：以 UAC 提权运行本程序 --database-guardian-install；
+    /// 已锁定的服务由提权进程经 LocalSystem 维护代理更新。成功返回状态说明，失败抛出异常。
     /// </summary>
     public static async Task<string> InstallOrUpdateAsync(DatabaseGuardianConfiguration configuration, IProgress<string> progress)
     {
@@ -26,13 +26,7 @@ internal static partial class DatabaseGuardianManager
         configuration.ReleaseSequence = release.Payload.Sequence;
         var prepared = PrepareTrustedConfiguration(configuration, toolbox);
 
-        if (MustUseSystemMaintenanceBroker())
-        {
-            progress.Report("正在由 LocalSystem 维护代理更新守护服务…");
-            var result = await RunInstallThroughSystemBrokerWithWhitelistCompatibilityAsync(prepared).ConfigureAwait(false);
-            return result.Success ? result.Message : throw new InvalidOperationException(result.Message);
-        }
-
+        // 维护代理管道只允许管理员连接：已锁定的服务也由提权进程经 LocalSystem 维护代理更新。
         progress.Report("正在请求管理员授权安装守护服务…");
         var requestPath = Path.Combine(Path.GetTempPath(), $"evvevik-guardian-install-{Guid.NewGuid():N}.json");
         var resultPath = requestPath + ".result.json";
@@ -133,12 +127,14 @@ internal static partial class DatabaseGuardianManager
             var trustedSource = Path.GetFullPath(Environment.ProcessPath ?? throw new InvalidOperationException("无法取得安装程序路径。"));
             ValidateTrustedSourceExecutable(trustedSource);
             VerifyRequestedSourceIdentity(requested, trustedSource);
+            var configuration = PrepareTrustedConfiguration(requested, trustedSource);
             if (MustUseSystemMaintenanceBroker())
             {
-                throw new InvalidOperationException("已安装的守护服务已锁定，只能经 LocalSystem 维护代理更新。");
+                var brokered = await RunInstallThroughSystemBrokerWithWhitelistCompatibilityAsync(configuration).ConfigureAwait(false);
+                await WriteElevatedResultAsync(resultPath, brokered).ConfigureAwait(false);
+                return brokered.Success ? 0 : 1;
             }
 
-            var configuration = PrepareTrustedConfiguration(requested, trustedSource);
             var version = DatabaseGuardianOfficialReleasePolicy.GetNormalizedExecutableVersion(trustedSource);
             InstallServiceFiles(configuration, trustedSource, version, null, lockServiceSecurity: true);
             var message = $"数据库守护服务已安装（版本 {version}），防停止锁定与签名恢复点已提交。";

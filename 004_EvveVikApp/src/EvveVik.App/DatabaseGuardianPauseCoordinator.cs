@@ -384,10 +384,10 @@ internal static class DatabaseGuardianPipeNative
 
                 try
                 {
-                    // WTSINFOEXW：Level(4) + SessionId(4) + SessionState(4) + SessionFlags(4) + WinStationName[33] + UserName[21] + DomainName[18]
-                    var flags = Marshal.ReadInt32(ex, 12);
-                    var user = Marshal.PtrToStringUni(ex + 16 + 33 * 2) ?? string.Empty;
-                    var domain = Marshal.PtrToStringUni(ex + 16 + 33 * 2 + 21 * 2) ?? string.Empty;
+                    // WTSINFOEXW：Level(4) + 对齐(4，LEVEL1 含 LARGE_INTEGER 按 8 字节对齐) + SessionId(4) + SessionState(4) + SessionFlags(4) + WinStationName[33] + UserName[21] + DomainName[18]
+                    var flags = Marshal.ReadInt32(ex, 16);
+                    var user = Marshal.PtrToStringUni(ex + 20 + 33 * 2) ?? string.Empty;
+                    var domain = Marshal.PtrToStringUni(ex + 20 + 33 * 2 + 21 * 2) ?? string.Empty;
                     var lockState = DatabaseGuardianInteractiveSessionPolicy.InterpretSessionLockState(flags, os.Major, os.Minor);
                     if (lockState == DatabaseGuardianInteractiveSessionLockState.Unknown &&
                         state is not (DatabaseGuardianInteractiveSessionState.Active or DatabaseGuardianInteractiveSessionState.Connected

@@ -504,7 +504,8 @@ internal static class DatabaseMaintenanceService
 
     public static async Task<string> RunManualScheduleAsync(DatabaseBackupSchedule item, string targetPassword, string remotePassword, CancellationToken token = default)
     {
-        var executable = item with { TargetPasswordCipher = Protect(targetPassword) };
+        // 云存储的 Secret Key 由界面以远程密码传入，上传时从 SecretCipher 读取。
+        var executable = item with { TargetPasswordCipher = Protect(targetPassword), SecretCipher = item.TargetType.StartsWith("S3", StringComparison.Ordinal) ? Protect(remotePassword) : item.SecretCipher };
         var path = await BackupScheduleAsync(executable, item.TargetServer, item.TargetUser, targetPassword, token);
         await FinishBackupAsync(executable, path, item.RemoteUser, remotePassword, token);
         return path;
