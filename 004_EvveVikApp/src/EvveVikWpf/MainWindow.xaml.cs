@@ -402,9 +402,10 @@ public partial class MainWindow : Window
             // 首个参数仅总管可编辑
             bool canManageDeputyPermissions = vm.IsChiefManager || vm.CurrentEmployeeRole == 200;
             ParamImportMode.IsEnabled = vm.IsChiefManager;
+            // 副管功能权限由 SaveDeputyPermissionSettingsAsync 保存，该方法只允许总管
             ParamDeputyUndo.IsEnabled = ParamDeputyExternal.IsEnabled = ParamDeputyPackaging.IsEnabled =
-            ParamDeputyPrices.IsEnabled = ParamDeputyNewProduct.IsEnabled = ParamGdjMode.IsEnabled =
-            ParamMultipleSuppliers.IsEnabled = ParamSameBarcode.IsEnabled = canManageDeputyPermissions;
+            ParamDeputyPrices.IsEnabled = ParamDeputyNewProduct.IsEnabled = vm.IsChiefManager;
+            ParamGdjMode.IsEnabled = ParamMultipleSuppliers.IsEnabled = ParamSameBarcode.IsEnabled = canManageDeputyPermissions;
 
             // 进入参数页后显示整页保存按钮
             SaveParametersButton.Visibility = Visibility.Visible;
@@ -447,7 +448,7 @@ public partial class MainWindow : Window
                     : 10;
                 await vm.SaveImportPricePermissionAsync(selectedPriceMode);
                 await vm.SaveProductModeAsync(ParamSameBarcode.IsChecked == true, ParamMultipleSuppliers.IsChecked == true);
-                await vm.SaveDeputyPermissionSettingsAsync(new Dictionary<string, bool>
+                if (vm.IsChiefManager) await vm.SaveDeputyPermissionSettingsAsync(new Dictionary<string, bool>
                 {
                     ["ImportNewProductOrder"] = ParamDeputyNewProduct.IsChecked == true,
                     ["ProcessPrices"] = ParamDeputyPrices.IsChecked == true,

@@ -41,8 +41,11 @@ public partial class MainViewModel : ObservableObject
         await using var tx=await cn.BeginTransactionAsync(token);
         try
         {
+            var current=GetDeputyPermissionSettings();
             foreach(var item in settings)
             {
+                // 没改动的项不重写：否则只允许总管的“100”（外部工具默认）一保存就变成“100,200”
+                if(current.TryGetValue(item.Key,out var was)&&was==item.Value)continue;
                 var value=item.Value?"ALL":"100,200";
                 await using var cmd=new SqlCommand("UPDATE JWImporterSettings SET SettingValue=@v,UpdatedAt=GETDATE(),UpdatedBy=@u WHERE SettingKey=@k",cn,tx);
                 cmd.Parameters.AddWithValue("@v",value);cmd.Parameters.AddWithValue("@u",int.Parse(EmployeeNumber));cmd.Parameters.AddWithValue("@k","Permission."+item.Key);
