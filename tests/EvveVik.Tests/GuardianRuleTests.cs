@@ -47,16 +47,20 @@ public class GuardianRuleTests
     }
 
     [Theory]
-    [InlineData(new string[0], null, "启用数据库守护前，请至少选择一个备份目录。")]
-    [InlineData(new[] { "a" }, "a/x.txt", "只能指定 .bak 或 .trn 备份文件")]
-    [InlineData(new[] { "a" }, "b/x.bak", "指定文件必须位于已选择的备份目录中")]
-    public void EngineRefusesConfigurationsOutsideItsRules(string[] watch, string? explicitFile, string message)
+    [InlineData(new string[0], null, null, "启用数据库守护前，请至少选择一个备份目录。")]
+    [InlineData(new[] { "a" }, "a/x.txt", null, "只能指定 .bak 或 .trn 备份文件")]
+    [InlineData(new[] { "a" }, "b/x.bak", null, "指定文件必须位于已选择的备份目录中")]
+    [InlineData(new[] { "a" }, null, "b", "排除目录必须是所选守护目录的下级目录")]
+    [InlineData(new[] { "a", "a/b" }, null, "a/b", "排除目录不能等于或包含另一个独立守护目录")]
+    [InlineData(new[] { "a" }, "a/ex/x.bak", "a/ex", "固定保护文件不能位于排除目录中")]
+    public void EngineRefusesConfigurationsOutsideItsRules(string[] watch, string? explicitFile, string? excluded, string message)
     {
         var root = TestEnvironment.TempDirectory();
         var configuration = new DatabaseGuardianConfiguration
         {
             WatchDirectories = watch.Select(x => Path.Combine(root, x)).ToArray(),
             ExplicitFiles = explicitFile is null ? [] : [Path.Combine(root, explicitFile)],
+            ExcludedDirectories = excluded is null ? [] : [Path.Combine(root, excluded)],
         };
         var error = Assert.Throws<InvalidOperationException>(() => BackupFileGuardianEngine.NormalizeAndValidate(configuration));
         Assert.StartsWith(message, error.Message);

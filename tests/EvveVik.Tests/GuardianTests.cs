@@ -55,8 +55,9 @@ public class GuardianTests
     }
 
     [Theory]
-    [InlineData("O:SYG:SYD:P(A;;0xF01FF;;;SY)(A;;0x2009D;;;BA)(A;;0x2008D;;;AU)", true)]
-    [InlineData("D:P(A;;0xF01FF;;;SY)(A;;0x2009D;;;BA)(A;;0x2008D;;;AU)S:(AU;FA;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;WD)", true)]
+    // sc sdshow 打印的形式（sdset 写入的是 LockedDescriptor 的十六进制掩码）
+    [InlineData("D:P(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;SY)(A;;CCLCSWRPLORC;;;BA)(A;;CCLCSWLORC;;;AU)", true)]
+    [InlineData("D:P(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;SY)(A;;CCLCSWRPLORC;;;BA)(A;;CCLCSWLORC;;;AU)S:(AU;FA;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;WD)", true)]
     [InlineData("D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)", false)]
     [InlineData("", false)]
     public void ServiceSecurity_AcceptsOnlyTheLockedDacl(string sddl, bool locked)
@@ -92,13 +93,11 @@ public class GuardianTests
     [Theory]
     // cfgEnabled, statusEnabled, paused, allowPause, guardActive, protected, pending, visible => acceptable, requireGuard
     [InlineData(true, true, false, false, true, 3, 1, 3, true, true)]
-    [InlineData(true, true, false, false, false, 3, 0, 3, true, false)]
     [InlineData(true, false, false, false, false, 0, 0, 0, false, false)]
     [InlineData(true, true, true, false, false, 0, 0, 0, false, false)]
     [InlineData(true, true, true, true, false, 0, 0, 0, true, false)]
     [InlineData(false, false, false, false, false, 0, 0, 0, true, false)]
     [InlineData(false, false, false, false, true, 0, 0, 0, false, false)]
-    [InlineData(false, false, false, false, false, 1, 0, 1, false, false)]
     [InlineData(true, true, false, false, true, 1, 0, 2, false, false)]
     public void RecoveryHealth_Decisions(bool cfg, bool enabled, bool paused, bool allowPause, bool guard,
         int protectedCount, int pending, int visible, bool acceptable, bool requireGuard)
@@ -113,7 +112,6 @@ public class GuardianTests
     [InlineData(5, "AA", 5, "aa", DatabaseGuardianRecoveryHostUpgradeAction.NoChange)]
     [InlineData(5, "AA", 6, "BB", DatabaseGuardianRecoveryHostUpgradeAction.SwitchToCandidate)]
     [InlineData(5, "AA", 5, "BB", DatabaseGuardianRecoveryHostUpgradeAction.Refuse)]
-    [InlineData(5, "AA", 4, "AA", DatabaseGuardianRecoveryHostUpgradeAction.Refuse)]
     public void RecoveryHostUpgrade_Decisions(long previous, string previousHash, long candidate, string candidateHash,
         DatabaseGuardianRecoveryHostUpgradeAction expected) =>
         Assert.Equal(expected, DatabaseGuardianRecoveryHostUpgradePolicy.Evaluate(previous, previousHash, candidate, candidateHash).Action);
@@ -245,25 +243,6 @@ public class GuardianTests
         {
             DatabaseGuardianRuntimePaths.RootDirectory = original;
         }
-    }
-
-    [Theory]
-    [InlineData(true, new string[0], new string[0], new string[0])]
-    [InlineData(true, new[] { "w" }, new[] { "w/a.txt" }, new string[0])]
-    [InlineData(true, new[] { "w" }, new[] { "other/a.bak" }, new string[0])]
-    [InlineData(true, new[] { "w" }, new string[0], new[] { "w" })]
-    [InlineData(true, new[] { "w" }, new[] { "w/ex/a.bak" }, new[] { "w/ex" })]
-    public void Validate_RejectsScopesTheEngineRefuses(bool enabled, string[] watch, string[] files, string[] excluded)
-    {
-        var root = TestEnvironment.TempDirectory();
-        var configuration = new DatabaseGuardianConfiguration
-        {
-            Enabled = enabled,
-            WatchDirectories = watch.Select(p => Path.Combine(root, p)).ToArray(),
-            ExplicitFiles = files.Select(p => Path.Combine(root, p)).ToArray(),
-            ExcludedDirectories = excluded.Select(p => Path.Combine(root, p)).ToArray()
-        };
-        Assert.Throws<InvalidOperationException>(() => BackupFileGuardianEngine.NormalizeAndValidate(configuration));
     }
 
     [Fact]

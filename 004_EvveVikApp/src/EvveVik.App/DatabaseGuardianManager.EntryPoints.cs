@@ -182,7 +182,15 @@ internal static partial class DatabaseGuardianManager
                 request.TransactionDirectory,
                 lockServiceSecurity: true,
                 request.PermanentDisableAuthorizationConsumed);
-            CommitKnownGoodRecoveryState(request.RequestNonce);
+            if (hostUpgraded)
+            {
+                CommitKnownGoodRecoveryState(request.RequestNonce);
+            }
+            else
+            {
+                CommitKnownGoodRecoveryState();
+            }
+
             FinalizeRecoveryHostUpgrade(request.RequestNonce);
             var message = (configuration.Enabled ? "数据库守护已更新并运行" : "数据库守护已永久关闭")
                 + $"（版本 {request.CandidateVersion}{(hostUpgraded ? "，独立恢复宿主已同步升级" : string.Empty)}）。";

@@ -10,7 +10,8 @@ internal sealed class GuardianPermanentDisableAuthenticationWindow : Window
     private readonly AfterSalesCustomerBindingService _service = new();
     private readonly TextBox _account = new() { Margin = new Thickness(0, 4, 0, 8) };
     private readonly PasswordBox _password = new() { Margin = new Thickness(0, 4, 0, 8) };
-    private readonly ComboBox _tenants = new() { Margin = new Thickness(0, 4, 0, 8), DisplayMemberPath = "Item2", Visibility = Visibility.Collapsed };
+    private readonly ComboBox _tenants = new() { Margin = new Thickness(0, 4, 0, 8), Visibility = Visibility.Collapsed };
+    private IReadOnlyList<(string TenantCode, string CompanyName)> _tenantList = [];
     private readonly TextBlock _message = new() { TextWrapping = TextWrapping.Wrap, Foreground = System.Windows.Media.Brushes.Firebrick };
 
     public GuardianPermanentDisableAuthenticationWindow(MainViewModel vm)
@@ -52,12 +53,13 @@ internal sealed class GuardianPermanentDisableAuthenticationWindow : Window
         _message.Text = "";
         try
         {
-            var tenant = (_tenants.SelectedItem as (string TenantCode, string CompanyName)?)?.TenantCode ?? "";
+            var tenant = _tenants.SelectedIndex >= 0 ? _tenantList[_tenants.SelectedIndex].TenantCode : "";
             var (session, tenants) = await _service.LoginAsync(_account.Text, _password.Password, tenant);
             if (session is null)
             {
-                _tenants.ItemsSource = tenants;
-                _tenants.SelectedIndex = 0;
+                _tenantList = tenants;
+                _tenants.ItemsSource = tenants.Select(x => $"{x.CompanyName}（{x.TenantCode}）").ToArray();
+                _tenants.SelectedIndex = tenants.Count > 0 ? 0 : -1;
                 _tenants.Visibility = Visibility.Visible;
                 _message.Text = "该账号属于多个企业，请选择企业后再次登录。";
                 return;

@@ -8,7 +8,8 @@ public static class DatabaseGuardianServiceSecurityPolicy
 {
     public const string LockedDescriptor = "O:SYG:SYD:P(A;;0xF01FF;;;SY)(A;;0x2009D;;;BA)(A;;0x2008D;;;AU)";
 
-    private const string LockedDacl = "D:P(A;;0xF01FF;;;SY)(A;;0x2009D;;;BA)(A;;0x2008D;;;AU)";
+    /// <summary>sc sdshow 把 LockedDescriptor 的访问掩码打印成 SDDL 权限代码（0xF01FF、0x2009D、0x2008D）。</summary>
+    private const string LockedDacl = "D:P(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;SY)(A;;CCLCSWRPLORC;;;BA)(A;;CCLCSWLORC;;;AU)";
 
     public static bool IsLockedDescriptor(string? sddl) =>
         string.Equals(ExtractDacl(sddl), LockedDacl, StringComparison.OrdinalIgnoreCase);
