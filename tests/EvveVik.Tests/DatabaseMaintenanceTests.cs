@@ -6,8 +6,8 @@ public class DatabaseMaintenanceTests
 {
     [Theory]
     [InlineData(20000, 4000, 16000, 800, 4800, true)]
-    [InlineData(3000, 2500, 500, 512, 3012, false)]
-    [InlineData(1100, 100, 1000, 512, 612, false)]
+    [InlineData(3000, 2500, 500, 512, 3012, false)]       // 空闲不足 1 GB
+    [InlineData(20000, 15500, 4500, 3100, 18600, false)]  // 空闲超过 1 GB 但不足 25%
     public void DataFileShrinkPlanKeepsReserveAndRecommendsOnlyWithEnoughFreeSpace(long size, long used, long free, long reserve, int target, bool recommended)
     {
         var plan = DatabaseMaintenanceService.AnalyzeDataFile(new DatabaseFileInfo("pos_Data", @"D:\pos.mdf", "数据", size, used, free));
@@ -34,7 +34,7 @@ public class DatabaseMaintenanceTests
         }
         var fresh = Backup(main, "pos_20261210_010000.bak", 0);
         var expired = Backup(main, "pos_20261101_010000.bak", 40);
-        var otherDatabase = Backup(main, "hr_20261101_010000.bak", 40);
+        var otherDatabase = Backup(main, "pos_2023_20261101_010000.bak", 40); // 库 pos_2023 的备份
         var expiredSecond = Backup(second, "pos_20261101_010000.bak", 40);
         var schedule = new DatabaseBackupSchedule(1, "pos", TimeSpan.FromHours(1), main, true, RetentionDays: 30, SecondaryDirectory: second);
 

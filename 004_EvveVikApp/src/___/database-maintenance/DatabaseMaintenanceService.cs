@@ -549,6 +549,9 @@ internal static class DatabaseMaintenanceService
         var cutoff = DateTime.UtcNow.AddDays(-Math.Clamp(retentionDays, 1, 3650));
         foreach (var file in Directory.EnumerateFiles(directory, database + "_*.bak", SearchOption.TopDirectoryOnly))
         {
+            // 只清理本库自己写出的 {库名}_yyyyMMdd_HHmmss.bak，不碰 pos_2023_… 这类其他库的备份
+            if (!DateTime.TryParseExact(Path.GetFileNameWithoutExtension(file)[(database.Length + 1)..], "yyyyMMdd_HHmmss",
+                    System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _)) continue;
             if (File.GetLastWriteTimeUtc(file) >= cutoff) continue;
             try
             {
