@@ -17,6 +17,7 @@ public partial class ReceiptControl : UserControl
     private MainViewModel? vm;
     private ReceiptService? service;
     private bool syncing;
+    private long? payCodeReceiptId;
 
     public IReadOnlyList<ReceiptItemHistory> ItemHistory { get; private set; } = [];
 
@@ -148,6 +149,7 @@ public partial class ReceiptControl : UserControl
         await Run("登记收款", async () =>
         {
             await service.AddPaymentAsync(row.Id, dialog.Amount, dialog.Method, dialog.Reference, dialog.Remark, dialog.CloseShort);
+            ClearPayCode();
             await RefreshAsync();
         });
     }
@@ -177,7 +179,21 @@ public partial class ReceiptControl : UserControl
             var code = (await service.OnlinePaymentCodesAsync(row.Id)).FirstOrDefault();
             QrImage.Source = code?.QrImage is { } png ? Png(png) : null;
             QrText.Text = code is null ? "这张收据已结清或作废，无需付款码。" : $"{row.No} {code.DisplayName}（{code.PayeeName}）{code.AccountText}";
+            payCodeReceiptId = row.Id;
         });
+    }
+
+    /// <summary>选中的不再是付款码所属的收据时，清掉付款码。</summary>
+    private void ReceiptGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if ((ReceiptGrid.SelectedItem as ReceiptRow)?.Id != payCodeReceiptId) ClearPayCode();
+    }
+
+    private void ClearPayCode()
+    {
+        payCodeReceiptId = null;
+        QrImage.Source = null;
+        QrText.Text = "";
     }
 
     private ReceiptRow? Selected()

@@ -107,7 +107,7 @@ internal sealed class SingleInstanceCoordinator : IDisposable
             {
                 if (process.Id == current.Id) continue;
                 if (!string.Equals(process.MainModule?.FileName, currentPath, StringComparison.OrdinalIgnoreCase)) continue;
-                process.Kill(entireProcessTree: true);
+                process.Kill(entireProcessTree: false); // 只结束旧工具箱，它启动的收银后台等程序照常运行
                 process.WaitForExit(3000);
                 terminated++;
             }
