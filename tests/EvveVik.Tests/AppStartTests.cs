@@ -66,20 +66,24 @@ public class AppStartTests
     [Fact]
     public async Task SelfUpdateSwapsTheProgramWhenTheNewVersionConfirmsItsStart()
     {
-        var (requestPath, target, _) = PrepareUpdate(ConfirmingScript);
-        Assert.Equal(SelfUpdateHelper.Succeeded, await SelfUpdateHelper.RunAsync(requestPath, TimeSpan.FromSeconds(20)));
+        var (_, request, target, _) = PrepareUpdate(ConfirmingScript);
+        Assert.Equal(SelfUpdateHelper.Succeeded, await SelfUpdateHelper.SwapAsync(request, TimeSpan.FromSeconds(20)));
         Assert.Equal(ConfirmingScript, await File.ReadAllTextAsync(target));
         Assert.False(File.Exists(target + ".update-backup"));
     }
 
     [Theory]
-    [InlineData(false, SelfUpdateHelper.RolledBack)]
-    [InlineData(true, SelfUpdateHelper.HashMismatch)]
-    public async Task SelfUpdateKeepsTheOldProgramWhenTheNewOneFailsOrIsNotTheExpectedFile(bool wrongHash, int expected)
+    [InlineData(SelfUpdateHelper.RolledBack)]
+    [InlineData(SelfUpdateHelper.HashMismatch)]
+    [InlineData(SelfUpdateHelper.Failed)] // 请求没有发布授权签名
+    public async Task SelfUpdateKeepsTheOldProgramWhenTheNewOneFailsOrIsNotTheExpectedSignedFile(int expected)
     {
-        var (requestPath, target, oldContent) = PrepareUpdate("#!/bin/sh\n# 新版本启动即退出，不写确认\n", wrongHash);
-        Assert.Equal(expected, await SelfUpdateHelper.RunAsync(requestPath, TimeSpan.FromSeconds(20)));
+        var (requestPath, request, target, oldContent) = PrepareUpdate("#!/bin/sh\n# 新版本启动即退出，不写确认\n", expected == SelfUpdateHelper.HashMismatch);
+        Assert.Equal(expected, expected == SelfUpdateHelper.RolledBack
+            ? await SelfUpdateHelper.SwapAsync(request, TimeSpan.FromSeconds(20))
+            : await SelfUpdateHelper.RunAsync(requestPath, TimeSpan.FromSeconds(20)));
         Assert.Equal(oldContent, await File.ReadAllTextAsync(target));
+        Assert.False(File.Exists(target + ".update-backup"));
     }
 
     [Fact]
@@ -127,7 +131,7 @@ public class AppStartTests
 
         """;
 
-    private static (string RequestPath, string Target, string OldContent) PrepareUpdate(string newContent, bool wrongHash = false)
+    private static (string RequestPath, SelfUpdateRequest Request, string Target, string OldContent) PrepareUpdate(string newContent, bool wrongHash = false)
     {
         var directory = TestEnvironment.TempDirectory();
         var target = Path.Combine(directory, "app", "EvveVik.App");
@@ -145,7 +149,7 @@ public class AppStartTests
             Guid.NewGuid().ToString("N"), Path.Combine(directory, "update.log"), directory);
         var requestPath = Path.Combine(directory, "request.json");
         File.WriteAllText(requestPath, JsonSerializer.Serialize(request));
-        return (requestPath, target, oldContent);
+        return (requestPath, request, target, oldContent);
     }
 
     private static int FreeUdpPort()

@@ -1,12 +1,13 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
+using EvveVik.Application.DatabaseGuardian;
 
 namespace EvveVik.App;
 
 /// <summary>
 /// 自我更新的执行端（--apply-self-update 请求文件）：由下载好的新程序运行。
-/// 等旧程序退出，核对 SHA-256，备份并替换旧程序，带 --confirm-self-update-startup 启动新程序；
+/// 等旧程序退出，核对 SHA-256 和发布授权，备份并替换旧程序，带 --confirm-self-update-startup 启动新程序；
 /// 新程序界面加载后写回确认文件，时限内收不到确认就把旧程序换回来并重新启动旧程序。
 /// </summary>
 internal static class SelfUpdateHelper
@@ -40,22 +41,7 @@ internal static class SelfUpdateHelper
             return InvalidRequest;
         }
 
-        void Log(string message)
-        {
-            try
-            {
-                if (string.IsNullOrWhiteSpace(request.LogPath)) return;
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(request.LogPath))!);
-                File.AppendAllText(request.LogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}{Environment.NewLine}");
-            }
-            catch (Exception)
-            {
-            }
-        }
-
-        var target = Path.GetFullPath(request.TargetExecutablePath);
-        var backup = target + ".update-backup";
-        var replaced = false;
+        void Log(string message) => AppendLog(request.LogPath, message);
         try
         {
             if (!string.IsNullOrWhiteSpace(request.ReadyFilePath))
@@ -80,6 +66,27 @@ internal static class SelfUpdateHelper
                 return HashMismatch;
             }
 
+            // 与守护核验其它候选程序一样：发布授权签名须绑定这个文件，序号不低于请求中的发布序号；不通过即抛出，旧程序不动
+            DatabaseGuardianReleaseAuthorizationVerifier.VerifyProductionCandidate(
+                request.SourceExecutablePath, request.ReleaseAuthorizationEnvelope, request.ReleaseSequence);
+        }
+        catch (Exception ex)
+        {
+            Log("更新失败：" + ex);
+            return Failed;
+        }
+        return await SwapAsync(request, confirmationTimeout);
+    }
+
+    /// <summary>替换步骤（核对通过之后）：备份并替换旧程序，启动新程序等确认，收不到确认就回滚。</summary>
+    internal static async Task<int> SwapAsync(SelfUpdateRequest request, TimeSpan confirmationTimeout)
+    {
+        void Log(string message) => AppendLog(request.LogPath, message);
+        var target = Path.GetFullPath(request.TargetExecutablePath);
+        var backup = target + ".update-backup";
+        var replaced = false;
+        try
+        {
             if (File.Exists(target)) File.Copy(target, backup, overwrite: true);
             File.Copy(request.SourceExecutablePath, target, overwrite: true);
             replaced = true;
@@ -130,6 +137,19 @@ internal static class SelfUpdateHelper
         var temporary = path + ".tmp";
         File.WriteAllText(temporary, JsonSerializer.Serialize(confirmation));
         File.Move(temporary, path, overwrite: true);
+    }
+
+    private static void AppendLog(string logPath, string message)
+    {
+        try
+        {
+            if (string.IsNullOrWhiteSpace(logPath)) return;
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(logPath))!);
+            File.AppendAllText(logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}{Environment.NewLine}");
+        }
+        catch (Exception)
+        {
+        }
     }
 
     private static async Task<bool> WaitForExitAsync(int processId)
