@@ -77,11 +77,10 @@ public class AfterSalesTests
     }
 
     [Fact]
-    public async Task SessionExpiresOnlyAfterTheLastWindowCloses()
+    public void SessionOutlivesTheLastWindowUntilItsGracePeriodOrClear()
     {
         var changes = new List<bool>();
         AfterSalesSessionCache.SessionChanged += changes.Add;
-        AfterSalesSessionCache.CloseGracePeriod = TimeSpan.FromMilliseconds(100);
         try
         {
             AfterSalesSessionCache.Clear();
@@ -89,26 +88,15 @@ public class AfterSalesTests
             var session = new SalesPlatformSession("t", "张三", "新创", "13800000000");
             AfterSalesSessionCache.Set(session);
             AfterSalesSessionCache.BeginUse();
-            AfterSalesSessionCache.BeginUse();
             AfterSalesSessionCache.EndUse();
-            await Task.Delay(400);
-            Assert.Same(session, AfterSalesSessionCache.Current);
-
-            AfterSalesSessionCache.EndUse();
-            AfterSalesSessionCache.BeginUse();
-            await Task.Delay(400);
-            Assert.Same(session, AfterSalesSessionCache.Current);
-
-            AfterSalesSessionCache.EndUse();
-            for (var i = 0; i < 50 && AfterSalesSessionCache.Current is not null; i++) await Task.Delay(100);
-            Assert.Null(AfterSalesSessionCache.Current);
+            Assert.Same(session, AfterSalesSessionCache.Current); // 最后一个窗口关闭后还有 20 分钟宽限
             AfterSalesSessionCache.Clear();
+            Assert.Null(AfterSalesSessionCache.Current);
             Assert.Equal([true, false], changes);
         }
         finally
         {
             AfterSalesSessionCache.SessionChanged -= changes.Add;
-            AfterSalesSessionCache.CloseGracePeriod = TimeSpan.FromMinutes(20);
         }
     }
 

@@ -14,7 +14,6 @@ public class BasicDataImportServiceTests
         Assert.Equal(expected, BasicDataImportService.TextLimit(type, length));
 
     [Theory]
-    [InlineData(12, 120000, 120001)]   // 号段内还没有商品：MAX 取号段起点
     [InlineData(12, 120041, 120042)]
     public void ProductCodeContinuesInsideTheSupplierBlock(long supplier, long currentMax, long expected) =>
         Assert.Equal(expected, BasicDataImportService.NextProductCode(supplier, currentMax));

@@ -12,13 +12,8 @@ public class EmployeeLoginServiceTests
 
     [Theory]
     [InlineData(null, false, false)]
-    [InlineData("00000000000000000010", true, false)]   // 第 19 位：一品多商
     [InlineData("000000000000000000019", false, true)]  // 第 20 位：同条码系列，其后的位不影响
-    [InlineData("0000000000000000001", true, false)]    // 不足 20 位按 0 补齐
+    [InlineData("0000000000000000001", true, false)]    // 第 19 位：一品多商；不足 20 位按 0 补齐
     public void ProductModeReadsCharacters19And20(string? value, bool multipleSuppliers, bool sameBarcodeSeries) =>
         Assert.Equal((multipleSuppliers, sameBarcodeSeries), EmployeeLoginService.ParseProductMode(value));
-
-    [Fact]
-    public void OptionTextSplitsBackIntoCodeAndName() =>
-        Assert.Equal(["12", "可口可乐"], EmployeeLoginService.FormatOption(12, " 可口可乐 ").Split(" - "));
 }

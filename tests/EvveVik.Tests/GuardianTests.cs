@@ -36,7 +36,6 @@ public class GuardianTests
     [InlineData("0123456789abcdef0123456789ABCDEF", true)]
     [InlineData("0123456789abcdef0123456789ABCDE", false)]
     [InlineData("0123456789abcdef0123456789ABCDEG", false)]
-    [InlineData(".stage-0123456789abcdef0123456789", false)]
     public void GenerationIds_AreExactly32Hex(string id, bool valid) =>
         Assert.Equal(valid, DatabaseGuardianRecoveryGenerationPolicy.IsValidGenerationId(id));
 

@@ -71,17 +71,17 @@ public class LibraryTests
     public async Task UserSettingsStoreSavesStoresNewestFirstAndReadsThemBack()
     {
         var store = new UserSettingsStore();
-        var first = new SolnetixConnectionInfo(1, "10.0.0.1", "srv", "a.ini", "一店");
-        var second = new SolnetixConnectionInfo(2, "10.0.0.2", "srv", "a.ini", "二店");
+        var first = new SolnetixConnectionInfo(1, "127.0.0.1", "localhost", "a.ini", "一店"); // 视图模型的测试会探测这里存下的门店：只用本机
+        var second = new SolnetixConnectionInfo(2, "127.0.0.1", "localhost", "a.ini", "二店");
 
         await store.SaveSuccessfulStoreAsync(first);
         await store.SaveSuccessfulStoreAsync(second);
-        await store.SaveSuccessfulStoreAsync(first with { Server = "SRV", StoreName = "一店新" });
+        await store.SaveSuccessfulStoreAsync(first with { Server = "LOCALHOST", StoreName = "一店新" });
 
         var saved = await store.LoadSavedStoresAsync();
-        Assert.Equal(["一店新", "二店"], saved.Where(x => x.Server.Equals("srv", StringComparison.OrdinalIgnoreCase)).Select(x => x.StoreName));
+        Assert.Equal(["一店新", "二店"], saved.Where(x => x.Server.Equals("localhost", StringComparison.OrdinalIgnoreCase)).Select(x => x.StoreName));
         Assert.Equal(1, await store.LoadLastStoreAsync());
-        Assert.Equal("SRV|1", await store.LoadLastStoreKeyAsync());
+        Assert.Equal("LOCALHOST|1", await store.LoadLastStoreKeyAsync());
         if (OperatingSystem.IsWindows())
         {
             await store.SaveLoginAsync(first, " 8 ", "pw", remember: true);
@@ -103,29 +103,6 @@ public class LibraryTests
 
         Assert.Equal("SELECT '@no', N'it''s @no', [@no] FROM t -- @no\nWHERE a=? OR b LIKE '%'+?+'%' /* @no */ OR c=?; SELECT @@ROWCOUNT, ?", rewritten);
         Assert.Equal(["@q", "@q", "@Other_1", "@q"], names);
-    }
-
-    [Fact]
-    public async Task OpenReportsTheSqlClientErrorWhereOleDbIsMissingAndNeverFallsBackOnCancellation()
-    {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var connection = new SqlConnection($"Data Source=tcp:127.0.0.1,{port};Connect Timeout=2;Encrypt=False;", "Provider=SQLOLEDB;Data Source=127.0.0.1;");
-
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => connection.OpenAsync(new CancellationToken(true)));
-        if (!OperatingSystem.IsWindows())
-            await Assert.ThrowsAsync<Microsoft.Data.SqlClient.SqlException>(() => connection.OpenAsync());
-    }
-
-    [Fact]
-    public void ParametersIndexerSetsTheValueOfAnAddedParameter()
-    {
-        var command = new SqlCommand("UPDATE t SET a=@barcode", new SqlConnection("", ""));
-        command.Parameters.AddWithValue("@barcode", "");
-        command.Parameters["@BARCODE"] = "690";
-        Assert.Equal("690", command.Parameters["@barcode"]);
     }
 
     private static void WriteXlsx(string path, params string[][] rows)

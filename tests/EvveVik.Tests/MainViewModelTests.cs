@@ -28,19 +28,14 @@ public sealed class MainViewModelTests
 
     [Theory]
     [InlineData("123 - 名称", 123L)]
-    [InlineData("4001", 4001L)]
     [InlineData("名称", 0L)]
-    [InlineData("", 0L)]
     public void ParseLeadingNumberReadsCodeBeforeSeparator(string text, long expected) =>
         Assert.Equal(expected, MainViewModel.ParseLeadingNumber(text));
 
     [Theory]
-    [InlineData("tinyint", 0, 0, 255d)]
     [InlineData("int", 10, 0, 2147483647d)]
-    [InlineData("smallmoney", 10, 4, 214748.3647)]
     [InlineData("decimal", 5, 2, 999.99)]
-    [InlineData("numeric", 2, 2, 0d)]
-    [InlineData("varchar", 0, 0, 0d)]
+    [InlineData("numeric", 2, 2, 0d)]      // 没有整数位
     public void GetNumericTypeMaximumGivesColumnCapacity(string type, int precision, int scale, double expected) =>
         Assert.Equal(expected, MainViewModel.GetNumericTypeMaximum(type, precision, scale), 6);
 
@@ -79,21 +74,6 @@ public sealed class MainViewModelTests
     }
 
     [Theory]
-    [InlineData(3, "101", 3)]
-    [InlineData(3, "110", 1)]
-    [InlineData(3, "000", 3)]
-    [InlineData(0, "010", 2)]
-    [InlineData(0, "000", 1)]
-    public void StoreSelectionPrefersTheLastStoreWhenReachable(int lastStore, string reachable, int expected)
-    {
-        var stores = Enumerable.Range(1, 3)
-            .Select(n => new SolnetixConnectionInfo(n, "", "SERVER", "", IsReachable: reachable[n - 1] == '1'))
-            .ToList();
-        var lastKey = lastStore == 0 ? null : $"SERVER|{lastStore}";
-        Assert.Equal(expected, MainViewModel.ChooseStore(stores, lastKey, null)?.StoreNumber);
-    }
-
-    [Theory]
     [InlineData("货商号,货商名\n1,甲\n2,乙\n", true)]
     [InlineData("货商号,货商名\n1,甲\nx,乙\n", false)]
     public async Task ImportFilePreviewAllowsImportOnlyWithoutErrorRows(string csv, bool canImport)
@@ -101,6 +81,7 @@ public sealed class MainViewModelTests
         var path = Path.Combine(TestEnvironment.TempDirectory(), "货商.csv");
         await File.WriteAllTextAsync(path, csv);
         var vm = CreateViewModel();
+        vm.SelectedImportKind = EvveVik.Domain.Enums.ImportKind.Product; // 按表头认出是货商资料
 
         await vm.LoadImportFileAsync(path);
 

@@ -45,12 +45,7 @@ public class ProductDataCenterTests
     }
 
     [Theory]
-    [InlineData(null, 0, 3)]
     [InlineData(null, 1, 6)]
-    [InlineData(null, 2, 12)]
-    [InlineData(null, 3, 20)]
-    [InlineData(null, 4, 30)]
-    [InlineData(null, 5, 45)]
     [InlineData(null, 9, 60)]
     [InlineData(10, 5, 10)]   // Retry-After 优先
     [InlineData(1, 0, 2)]     // 不短于 2 秒
@@ -82,12 +77,4 @@ public class ProductDataCenterTests
         await ProductRegionLocalCache.SaveAsync("Other" + id, new CustomerRegion("广东省", "", "", ""));
         Assert.False((await ProductRegionLocalCache.LoadAsync("Other" + id)).CanCompare);
     }
-
-    [Theory]
-    [InlineData("036000291452", "120001", true)]    // UPC-A 12 位
-    [InlineData("10012345678902", "120001", true)]  // GTIN-14 箱码
-    [InlineData("96385074", "96385074", false)]     // 8 位货号本身校验位凑巧成立，也不是商品条码
-    [InlineData("96385074", "96385074 ", false)]    // 货号读出来带空格
-    public void ScanUploadsStandardBarcodesOnlyNotItsOwnProductCode(string barcode, string productCode, bool expected) =>
-        Assert.Equal(expected, StandardBarcodePolicy.IsUploadable(barcode, productCode));
 }

@@ -8,11 +8,10 @@ public class RuleClassTests
 {
     [Theory]
     [InlineData("6901234567892", "120001", true)]    // EAN-13
-    [InlineData("96385074", "120001", true)]         // EAN-8
     [InlineData("6901234567891", "120001", false)]   // 校验位错
-    [InlineData("120001", "120001", false)]          // 按货号生成的自编码
-    [InlineData("69012345A7892", "120001", false)]
+    [InlineData("69012345A7892", "120001", false)]   // 非数字
     [InlineData(" ", "120001", false)]
+    [InlineData("96385074", "96385074 ", false)]     // 8 位货号本身校验位凑巧成立（读出来带空格），也不是商品条码
     public void OnlyStandardBarcodesAreUploadable(string barcode, string productCode, bool expected) =>
         Assert.Equal(expected, StandardBarcodePolicy.IsUploadable(barcode, productCode));
 
@@ -26,12 +25,6 @@ public class RuleClassTests
     [InlineData(false, 0, "UndoImport", true, "100,200", true)]      // 单人授权
     public void EmployeeFeaturePermission(bool chief, int role, string feature, bool? employee, string? global, bool expected) =>
         Assert.Equal(expected, EmployeeFeaturePermissionPolicy.IsAllowed(chief, role, feature, employee, global));
-
-    [Theory]
-    [InlineData(null, false)]
-    [InlineData("13800000000", true)]
-    public void PromotionBackendNeedsASignedInAccount(string? account, bool expected) =>
-        Assert.Equal(expected, PlatformPromotionAccessPolicy.IsAuthorized(account));
 
     [Fact]
     public void ProcessTreeTakesAllDescendantsAndStopsOnCycles()

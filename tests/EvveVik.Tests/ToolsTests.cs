@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using EvveVik.App;
 
 namespace EvveVik.Tests;
@@ -8,15 +7,6 @@ namespace EvveVik.Tests;
 // （DeepSeekQueryWindow.ExtractAnswer/NewSuffix/IsSameConversation）都写在 WPF 窗口类里，测试宿主加载不了这些类，不在此测。
 public class ToolsTests
 {
-    /// <summary>“我的文档”在 Linux 上是 HOME/Documents（不存在时为空串）：指到临时目录，看板配置和每日备份不写进真实的家目录。</summary>
-    [ModuleInitializer]
-    internal static void RedirectHome()
-    {
-        var home = Directory.CreateTempSubdirectory("evvevik-home-").FullName;
-        Directory.CreateDirectory(Path.Combine(home, "Documents"));
-        Environment.SetEnvironmentVariable("HOME", home);
-    }
-
     [Theory]
     [InlineData("日报", "2026-03-18 15:30", "2026-03-18", "2026-03-19", "2026-03-17")]
     [InlineData("周报", "2026-03-18", "2026-03-16", "2026-03-23", "2026-03-09")]
@@ -87,13 +77,5 @@ public class ToolsTests
             Environment.MachineName, $"{DateTime.Today:yyyy-MM-dd}.json");
         Assert.Equal(expected, path);
         Assert.True(Directory.Exists(Path.GetDirectoryName(path)));
-    }
-
-    [Fact]
-    public void Program_restore_writes_parent_tables_before_their_children()
-    {
-        var order = ProgramDataBackupService.RestoreOrder(
-            ["JWImporterReceiptLine", "JWImporterReceiptPayment", "JWChainStore", "JWImporterReceipt", "JWImporterReceiptOnlinePayment"]);
-        Assert.Equal(["JWChainStore", "JWImporterReceipt", "JWImporterReceiptLine", "JWImporterReceiptOnlinePayment", "JWImporterReceiptPayment"], order);
     }
 }

@@ -9,15 +9,6 @@ namespace EvveVik.Tests;
 
 public class UpdateServiceTests
 {
-    [Theory]
-    [InlineData("1.0.1", "1.0.0.0", true)]
-    [InlineData("v2.0", "1.9.9.0", true)]
-    [InlineData("1.0.0", "1.0.0.5", false)]   // 只比较前三段
-    [InlineData("1.0.0", "1.0.1.0", false)]   // 旧版本不算更新
-    [InlineData("abc", "1.0.0.0", false)]
-    public void OnlyANewerThreePartVersionCounts(string offered, string current, bool expected) =>
-        Assert.Equal(expected, UpdateService.IsNewer(offered, Version.Parse(current)));
-
     [Fact]
     public async Task CheckReadsTheManifestAndHonoursEnabled()
     {

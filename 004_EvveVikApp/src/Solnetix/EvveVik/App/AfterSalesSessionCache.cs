@@ -3,7 +3,7 @@ namespace EvveVik.App;
 public static class AfterSalesSessionCache
 {
     private static readonly object Gate = new();
-    internal static TimeSpan CloseGracePeriod = TimeSpan.FromMinutes(20);
+    private static readonly TimeSpan CloseGracePeriod = TimeSpan.FromMinutes(20);
     private static readonly Timer ExpirationTimer = new(static _ =>
     {
         Clear();
