@@ -89,7 +89,12 @@ public sealed class ImportFileReader : IImportFileReader
 
     private static async Task<DataTable> ReadCsvAsync(string path, CancellationToken token)
     {
-        var lines = await File.ReadAllLinesAsync(path, token);
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        var bytes = await File.ReadAllBytesAsync(path, token);
+        Encoding encoding;
+        try { new UTF8Encoding(false, true).GetString(bytes); encoding = Encoding.UTF8; }
+        catch (DecoderFallbackException) { encoding = Encoding.GetEncoding("GB18030"); }
+        var lines = await File.ReadAllLinesAsync(path, encoding, token);
         var table = new DataTable();
         if (lines.Length == 0) return table;
         foreach (var h in ParseCsv(lines[0])) table.Columns.Add(Normalize(h));
