@@ -96,7 +96,7 @@ public sealed class UserSettingsStore
         var current = await LoadAsync(token);
         var storeNumber = store?.StoreNumber ?? current?.LastStoreNumber ?? 1;
         var savedLogins = (current?.SavedLogins ?? Array.Empty<SavedLogin>()).Where(x => store is null || !string.Equals(x.StoreKey, StoreKey(store), StringComparison.OrdinalIgnoreCase)).ToList();
-        if (store is not null)
+        if (store is not null && remember)
         {
             savedLogins.Add(new SavedLogin(StoreKey(store), employeeNumber.Trim(), encrypted, DateTime.Now));
         }
