@@ -110,7 +110,7 @@ public sealed class ReceiptService(MainViewModel vm)
     {
         var d = await GetAsync(receiptId, token);
         var amount = d.Header.Total - d.Header.Paid;
-        if (amount <= 0 || d.Header.Status == "VOID") return [];
+        if (amount <= 0 || d.Header.Status is "VOID" or "PAID") return [];
         var url = await UpsertRelayAsync(d, token);
         return [new ReceiptPayConfig("LESHUA", "乐刷扫码支付", true, "微信/支付宝", $"本单金额 ¥{amount:N2}", QrPng(url))];
     }
@@ -658,7 +658,9 @@ public sealed class ReceiptService(MainViewModel vm)
             "IF NOT EXISTS(SELECT 1 FROM sysindexes WHERE name='IX_JWImporterReceiptPayment_Receipt') CREATE INDEX IX_JWImporterReceiptPayment_Receipt ON JWImporterReceiptPayment(ReceiptId,PaidAt)",
             "IF NOT EXISTS(SELECT 1 FROM sysindexes WHERE name='UX_JWImporterReceiptOnlinePayment_No') CREATE UNIQUE INDEX UX_JWImporterReceiptOnlinePayment_No ON JWImporterReceiptOnlinePayment(PaymentNo)",
             "IF NOT EXISTS(SELECT 1 FROM sysindexes WHERE name='IX_JWImporterReceiptTitle_Name') CREATE INDEX IX_JWImporterReceiptTitle_Name ON JWImporterReceiptTitle(TitleName)",
-            "IF NOT EXISTS(SELECT 1 FROM sysindexes WHERE name='UX_JWImporterReceipt_PublicToken') CREATE UNIQUE INDEX UX_JWImporterReceipt_PublicToken ON JWImporterReceipt(PublicToken)",
+            // 唯一索引只容一个 NULL：SQL Server 2008 起改为筛选索引，2000/2005 不支持筛选索引，只去掉旧索引
+            "IF LEFT(CONVERT(varchar(32),SERVERPROPERTY('ProductVersion')),2) IN('8.','9.') AND EXISTS(SELECT 1 FROM sysindexes WHERE name='UX_JWImporterReceipt_PublicToken') DROP INDEX JWImporterReceipt.UX_JWImporterReceipt_PublicToken",
+            "IF LEFT(CONVERT(varchar(32),SERVERPROPERTY('ProductVersion')),2) NOT IN('8.','9.') EXEC('IF EXISTS(SELECT 1 FROM sys.indexes WHERE name=''UX_JWImporterReceipt_PublicToken'' AND object_id=OBJECT_ID(''JWImporterReceipt'') AND has_filter=0) DROP INDEX UX_JWImporterReceipt_PublicToken ON JWImporterReceipt; IF NOT EXISTS(SELECT 1 FROM sysindexes WHERE name=''UX_JWImporterReceipt_PublicToken'') CREATE UNIQUE INDEX UX_JWImporterReceipt_PublicToken ON JWImporterReceipt(PublicToken) WHERE PublicToken IS NOT NULL')",
             "IF NOT EXISTS(SELECT 1 FROM JWImporterReceiptPayConfig WHERE MethodCode='WECHAT') INSERT JWImporterReceiptPayConfig(MethodCode,DisplayName,Enabled) VALUES('WECHAT',N'微信支付',0)",
             "IF NOT EXISTS(SELECT 1 FROM JWImporterReceiptPayConfig WHERE MethodCode='ALIPAY') INSERT JWImporterReceiptPayConfig(MethodCode,DisplayName,Enabled) VALUES('ALIPAY',N'支付宝',0)",
             "IF NOT EXISTS(SELECT 1 FROM JWImporterReceiptPayConfig WHERE MethodCode='LESHUA') INSERT JWImporterReceiptPayConfig(MethodCode,DisplayName,Enabled) VALUES('LESHUA',N'乐刷聚合支付',0)",
