@@ -130,6 +130,7 @@ internal static class ProgramDataBackupService
         null => null,
         byte[] bytes => "base64:" + Convert.ToBase64String(bytes),
         DateTime time => time.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
+        DateTimeOffset offset => offset.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
         IFormattable formattable => formattable.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
         _ => value.ToString()
     };
@@ -142,6 +143,9 @@ internal static class ProgramDataBackupService
         if (type == typeof(DateTime)) return DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.RoundtripKind);
         if (type == typeof(Guid)) return Guid.Parse(value);
+        if (type == typeof(TimeSpan)) return TimeSpan.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+        if (type == typeof(DateTimeOffset)) return DateTimeOffset.Parse(value, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.RoundtripKind);
         if (type == typeof(string)) return value;
         return Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
     }
