@@ -63,7 +63,15 @@ internal sealed class DatabaseGuardianControlProcessGuard
                 string error = string.Empty;
                 try
                 {
-                    PinWhitelistedPrograms(state.ShouldPinProgramWhitelist ? state.ProgramWhitelist : []);
+                    try
+                    {
+                        PinWhitelistedPrograms(state.ShouldPinProgramWhitelist ? state.ProgramWhitelist : []);
+                    }
+                    catch (Exception pinException)
+                    {
+                        error = pinException.Message;
+                    }
+
                     if (state.IsLocked)
                     {
                         ScanAndBlock(state.ProgramWhitelist, blocked);
