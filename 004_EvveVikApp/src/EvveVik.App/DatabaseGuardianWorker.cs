@@ -114,7 +114,7 @@ internal sealed class DatabaseGuardianWorker : BackgroundService
                         DeactivateGuardian();
                         delaySeconds = configuration.ScanIntervalSeconds;
                         WriteStatus(CreateInactiveStatus("守护已永久关闭", configuration, configurationWarning));
-                        continue;
+                        goto WaitForNextScan;
                     }
 
                     BackupFileGuardianSnapshot? initialSnapshot = null;
@@ -127,7 +127,7 @@ internal sealed class DatabaseGuardianWorker : BackgroundService
                     if (_engine is null || _activeConfiguration is null)
                     {
                         WriteStatus(CreateInactiveStatus(string.IsNullOrWhiteSpace(configurationWarning) ? "等待配置" : "配置异常", configuration, configurationWarning));
-                        continue;
+                        goto WaitForNextScan;
                     }
 
                     delaySeconds = _activeConfiguration.ScanIntervalSeconds;
@@ -148,6 +148,7 @@ internal sealed class DatabaseGuardianWorker : BackgroundService
                     }
                 }
 
+            WaitForNextScan:
                 await _wakeSignal.WaitAsync(TimeSpan.FromSeconds(Math.Clamp(delaySeconds, 2, 60)), stoppingToken).ConfigureAwait(false);
             }
         }
