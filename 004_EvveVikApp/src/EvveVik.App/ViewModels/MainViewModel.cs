@@ -185,7 +185,7 @@ public partial class MainViewModel
 			check.Parameters.AddWithValue("@old", original);
 			bool restored = Convert.ToInt32(await check.ExecuteScalarAsync(token)) > 0;
 			await using var restore = new SqlCommand(
-				restored ? "DELETE FROM jsptab WHERE [sx#]=@child" : "UPDATE jsptab SET [sx#]=@old,[hw]=0 WHERE [sx#]=@child", cn, tx);
+				restored ? "UPDATE o SET o.[tm]=c.[tm] FROM jsptab o JOIN jsptab c ON c.[sx#]=@child WHERE o.[sx#]=@old; DELETE FROM jsptab WHERE [sx#]=@child" : "UPDATE jsptab SET [sx#]=@old,[hw]=0 WHERE [sx#]=@child", cn, tx);
 			restore.Parameters.AddWithValue("@old", original);
 			restore.Parameters.AddWithValue("@child", childCode);
 			await restore.ExecuteNonQueryAsync(token);
