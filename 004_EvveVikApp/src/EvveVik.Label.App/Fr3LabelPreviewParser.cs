@@ -139,6 +139,7 @@ public static class Fr3LabelPreviewParser
             var type = tag.Groups["type"].Value;
             if (tag.Groups["close"].Success)
             {
+                if (type.EndsWith("View", StringComparison.OrdinalIgnoreCase)) continue;
                 while (stack.Count > 1 && !stack.Pop().Type.Equals(type, StringComparison.OrdinalIgnoreCase)) { }
                 continue;
             }
