@@ -121,7 +121,15 @@ public partial class DatabaseMaintenanceWindow : Window
 
     private async void DatabaseBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        try { await LoadFilesAsync(); }
+        try
+        {
+            await LoadFilesAsync();
+            if (_validated && DatabaseBox.SelectedItem is string db)
+            {
+                var tables = await DatabaseMaintenanceService.LoadUserTablesAsync(_vm, db);
+                if (Equals(DatabaseBox.SelectedItem, db)) BcpTablesList.ItemsSource = tables;
+            }
+        }
         catch (Exception ex) { StatusText.Text = ex.Message; }
     }
 
