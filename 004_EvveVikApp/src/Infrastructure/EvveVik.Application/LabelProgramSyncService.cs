@@ -169,7 +169,7 @@ internal sealed class LabelProgramSyncService : IDisposable
                 }
                 if (previous is not null && string.Equals(previous.Sha256, hash, StringComparison.OrdinalIgnoreCase))
                     await DownloadAsync(cn, root, server, token);
-                else if (previous is not null && server.Revision > previous.ServerRevision)
+                else if (previous is null || server.Revision > previous.ServerRevision)
                     await DownloadAsync(cn, root, server, token);
                 else
                     await UploadAsync(cn, file, relative, hash, info, token);
