@@ -350,7 +350,7 @@ public partial class MainViewModel
             "SELECT TOP 1 ybm FROM jygtab WITH(NOLOCK) WHERE yx#=@employee AND yx#>0",
             cn);
         roleCommand.Parameters.AddWithValue("@employee", employeeNumber);
-        var employeeRole = Convert.ToInt32(await roleCommand.ExecuteScalarAsync(token) ?? 0);
+        var employeeRole = await roleCommand.ExecuteScalarAsync(token) is { } roleValue and not DBNull ? Convert.ToInt32(roleValue) : 0;
         if (employeeRole is 100 or 102)
         {
             foreach (var key in EmployeeFeatureKeys) result[key] = true;
