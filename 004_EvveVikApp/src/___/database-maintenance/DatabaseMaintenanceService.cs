@@ -238,7 +238,17 @@ internal static class DatabaseMaintenanceService
                 await FinishBackupAsync(item, path, item.RemoteUser, Unprotect(item.RemotePasswordCipher), token);
                 await using var update = new SqlCommand("UPDATE JWDatabaseBackupSchedule SET LastRunDate=@today WHERE Id=@id", cn); update.Parameters.AddWithValue("@today", today); update.Parameters.AddWithValue("@id", item.Id); await update.ExecuteNonQueryAsync(token);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                try
+                {
+                    await using var log = new SqlCommand("IF OBJECT_ID(N'JWDatabaseMaintenanceLog',N'U') IS NOT NULL INSERT JWDatabaseMaintenanceLog(LogType,Operation,Result,Detail,ComputerName) VALUES(@type,@op,@result,@detail,@computer)", cn);
+                    log.Parameters.AddWithValue("@type", "数据库备份"); log.Parameters.AddWithValue("@op", item.TargetServer + "/" + item.DatabaseName); log.Parameters.AddWithValue("@result", "失败");
+                    log.Parameters.AddWithValue("@detail", ex.Message.Length > 2000 ? ex.Message[..2000] : ex.Message); log.Parameters.AddWithValue("@computer", Environment.MachineName);
+                    await log.ExecuteNonQueryAsync(token);
+                }
+                catch { }
+            }
         }
     }
 
