@@ -177,7 +177,7 @@ public partial class DeepSeekQueryWindow : Window
                 if (providerAtStart != _provider) return;
                 var openBoundConversation = _provider == "doubao"
                     ? "(()=>{const links=[...document.querySelectorAll('a[href*=\"/chat/\"]')].filter(a=>!/^\\/chat\\/?$/.test(new URL(a.href,location.href).pathname));const target=links.find(a=>/valvimex|说明书|POS/i.test(a.innerText||a.title||''));if(target){target.click();return true;}return false;})()"
-                    : "(()=>{const links=[...document.querySelectorAll('a[href*=\"/chat/s/\"]')];const target=links.find(a=>/valvimex|说明书|POS/i.test(a.innerText||a.title||''))||links[0];if(target){target.click();return true;}return false;})()";
+                    : "(()=>{const links=[...document.querySelectorAll('a[href*=\"/chat/s/\"]')];const target=links.find(a=>/valvimex|说明书|POS/i.test(a.innerText||a.title||''));if(target){target.click();return true;}return false;})()";
                 await Browser.ExecuteScriptAsync(openBoundConversation);
                 await Task.Delay(1800);
                 if (providerAtStart != _provider) return;
@@ -688,6 +688,14 @@ public partial class DeepSeekQueryWindow : Window
             item.Tag is not string provider ||
             provider == _provider)
             return;
+
+        if (_uploading || _asking)
+        {
+            ProviderSelector.SelectedItem = ProviderSelector.Items.OfType<ComboBoxItem>()
+                .FirstOrDefault(i => string.Equals(i.Tag?.ToString(), _provider, StringComparison.OrdinalIgnoreCase));
+            StatusText.Text = "当前操作尚未完成，请完成后再切换。";
+            return;
+        }
 
         _provider = provider;
         SaveProviderPreference();
