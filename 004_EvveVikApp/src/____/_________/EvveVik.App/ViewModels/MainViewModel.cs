@@ -40,7 +40,7 @@ public partial class MainViewModel : ObservableObject
                 case 2:
                     await QueryLegacyLargeAmountsAsync(cn, queryDate ?? DateTime.Today, token); break;
                 case 3:
-                    await using (var cmd = new SqlCommand("IF OBJECT_ID(N'jbrtab',N'U') IS NULL RAISERROR('当前数据库没有 jbrtab 表',16,1) ELSE UPDATE jbrtab SET njs=njs/1000000000*10000000000+njs%100000000 WHERE njs/100000000%10<>0 AND bx#>0 AND bx#<10000", cn) { CommandTimeout = 60 })
+                    await using (var cmd = new SqlCommand("IF OBJECT_ID(N'jbrtab',N'U') IS NULL RAISERROR('当前数据库没有 jbrtab 表',16,1) ELSE UPDATE jbrtab SET njs=njs/1000000000*1000000000+njs%100000000 WHERE njs/100000000%10<>0 AND bx#>0 AND bx#<10000", cn) { CommandTimeout = 60 })
                     {
                         int n = await cmd.ExecuteNonQueryAsync(token);
                         ExternalResults.Add($"8319 货商商态处理完成，影响 {Math.Max(0, n)} 条资料。");
