@@ -98,6 +98,12 @@ IF OBJECT_ID(N'JWChainTransferCheckpoint',N'U') IS NULL EXEC('CREATE TABLE JWCha
                 NoteInput.Text = Convert.ToString(rd.GetValue(3)) ?? "";
                 EnabledCheck.IsChecked = Convert.ToBoolean(rd.GetValue(4));
             }
+            else
+            {
+                RoleCombo.SelectedIndex = -1;
+                HeadStoreInput.Text = ""; HeadServerInput.Text = ""; NoteInput.Text = "";
+                EnabledCheck.IsChecked = false;
+            }
         }
         _downItems.Clear(); _upItems.Clear();
         await using (var cmd = new SqlCommand("SELECT CONVERT(varchar(50),ItemCode),CONVERT(varchar(100),ItemName),CONVERT(varchar(10),Direction),IsEnabled FROM JWChainTransferItem WITH(NOLOCK) ORDER BY Direction,SortNo,ItemCode", cn))
