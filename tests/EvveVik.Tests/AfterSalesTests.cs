@@ -25,6 +25,7 @@ public class AfterSalesTests
     [InlineData("gzip")]
     [InlineData("gbk")]
     [InlineData("legacy")]
+    [InlineData("legacy, view with a closing tag")]
     public void Fr3ParserReadsPageAndNestedItemsInEveryForm(string form)
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -34,7 +35,8 @@ public class AfterSalesTests
             "plain" => Encoding.UTF8.GetBytes(Fr3.Replace("gb2312", "utf-8")),
             "gzip" => Gzip(Encoding.UTF8.GetBytes(Fr3.Replace("gb2312", "utf-8"))),
             "gbk" => gbk.GetBytes(Fr3),
-            _ => gbk.GetBytes(Fr3[..Fr3.IndexOf("</TfrxMasterData>")])
+            "legacy" => gbk.GetBytes(Fr3[..Fr3.IndexOf("</TfrxMasterData>")]),
+            _ => gbk.GetBytes(Fr3[..Fr3.IndexOf("</TfrxMasterData>")].Replace("品名\"/>", "品名\"></TfrxMemoView>"))
         };
 
         var preview = Fr3LabelPreviewParser.Parse(bytes);

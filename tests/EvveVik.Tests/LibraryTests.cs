@@ -47,7 +47,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task ImportFileReaderReadsXlsxProductsAndRefusesMissingColumnsAndOtherFiles()
+    public async Task ImportFileReaderReadsXlsxProductsAndLegacyCodePageCsvAndRefusesMissingColumnsAndOtherFiles()
     {
         var dir = TestEnvironment.TempDirectory();
         var xlsx = Path.Combine(dir, "goods.xlsx");
@@ -59,6 +59,11 @@ public class LibraryTests
         var row = Assert.Single(plan.Rows);
         Assert.True(row.IsValid);
         Assert.Equal(("可乐2 大瓶", "690123"), (row.Values["品名"], row.Values["条码"]));
+
+        var legacy = Path.Combine(dir, "legacy.csv");
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        await File.WriteAllBytesAsync(legacy, Encoding.GetEncoding("GB18030").GetBytes("分类码,分类名\n1,食品\n"));
+        Assert.Equal("食品", Assert.Single((await new ImportFileReader().ReadAsync(legacy, ImportKind.Category)).Rows).Values["分类名"]);
 
         var csv = Path.Combine(dir, "category.csv");
         await File.WriteAllTextAsync(csv, "分类码,备注\n1,x\n");
