@@ -20,7 +20,7 @@ public partial class MainViewModel : ObservableObject
         apiKey=apiKey.Trim();
         if(apiKey.Length>0&&!apiKey.StartsWith("sk-",StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("DeepSeek API Key 格式不正确，应以 sk- 开头。");
         var encrypted=apiKey.Length==0?string.Empty:EncryptSharedPassword(apiKey);
-        await using var cn=await bkw.CreateConnectionAsync(_connectionParameters,token);
+        await using var cn=await _connectionFactory.CreateConnectionAsync(_connectionParameters,token);
         await using var cmd=new SqlCommand("UPDATE JWImporterSettings SET SettingValue=@v,UpdatedAt=GETDATE(),UpdatedBy=@u WHERE SettingKey=N'AI.DeepSeekApiKey'",cn);
         cmd.Parameters.AddWithValue("@v",encrypted);cmd.Parameters.AddWithValue("@u",int.TryParse(EmployeeNumber,out var uid)?uid:0);
         await cmd.ExecuteNonQueryAsync(token);
@@ -37,7 +37,7 @@ public partial class MainViewModel : ObservableObject
     public async Task SaveDeputyPermissionSettingsAsync(IReadOnlyDictionary<string,bool> settings,CancellationToken token=default)
     {
         if(!IsChiefManager||_connectionParameters is null)throw new InvalidOperationException("只有总管可以修改功能权限参数。");
-        await using var cn=await bkw.CreateConnectionAsync(_connectionParameters,token);
+        await using var cn=await _connectionFactory.CreateConnectionAsync(_connectionParameters,token);
         await using var tx=await cn.BeginTransactionAsync(token);
         try
         {
@@ -59,7 +59,7 @@ public partial class MainViewModel : ObservableObject
     public async Task SaveProductModeAsync(bool sameBarcode,bool multipleSuppliers,CancellationToken token=default)
     {
         if(!IsChiefManager&&CurrentEmployeeRole!=200||_connectionParameters is null)throw new InvalidOperationException("只有总管、副管或已登录的维护人员可以修改参数。");
-        await using var cn=await bkw.CreateConnectionAsync(_connectionParameters,token);
+        await using var cn=await _connectionFactory.CreateConnectionAsync(_connectionParameters,token);
         await using var cmd=new SqlCommand("UPDATE jm0tab SET [m_]=STUFF(STUFF(CASE WHEN LEN(ISNULL(CAST([m_] AS varchar(4000)),''))<20 THEN ISNULL(CAST([m_] AS varchar(4000)),'')+REPLICATE('0',20-LEN(ISNULL(CAST([m_] AS varchar(4000)),''))) ELSE CAST([m_] AS varchar(4000)) END,19,1,@multi),20,1,@same) WHERE [l_]=3 AND [d_]=2",cn);
         cmd.Parameters.AddWithValue("@multi",multipleSuppliers?"1":"0");cmd.Parameters.AddWithValue("@same",sameBarcode?"1":"0");
         if(await cmd.ExecuteNonQueryAsync(token)==0)throw new InvalidOperationException("佳为系统参数 jm0tab 中没有找到 l_=3、d_=2 的配置行。");
@@ -69,7 +69,7 @@ public partial class MainViewModel : ObservableObject
     {
         if(!IsChiefManager&&CurrentEmployeeRole!=200||_connectionParameters is null)throw new InvalidOperationException("只有总管、副管或已登录的维护人员可以修改参数。");
         if(code is not(0 or 2 or 10 or 12 or 20 or 22))throw new InvalidOperationException("导入改价参数无效。");
-        await using var cn=await bkw.CreateConnectionAsync(_connectionParameters,token);
+        await using var cn=await _connectionFactory.CreateConnectionAsync(_connectionParameters,token);
         await using var cmd=new SqlCommand("UPDATE JWImporterSettings SET SettingValue=@v,UpdatedAt=GETDATE(),UpdatedBy=@u WHERE SettingKey=N'Import.GdjMode'",cn);
         cmd.Parameters.AddWithValue("@v",code.ToString("00"));cmd.Parameters.AddWithValue("@u",int.Parse(EmployeeNumber));
         await cmd.ExecuteNonQueryAsync(token);ImportPricePermissionCode=code;
@@ -78,7 +78,7 @@ public partial class MainViewModel : ObservableObject
     public async Task SaveImportNewProductModeAsync(bool enabled,CancellationToken token=default)
     {
         if(!IsChiefManager||_connectionParameters is null)throw new InvalidOperationException("只有总管或已登录的维护人员可以修改新品单导入参数。");
-        await using var cn=await bkw.CreateConnectionAsync(_connectionParameters,token);
+        await using var cn=await _connectionFactory.CreateConnectionAsync(_connectionParameters,token);
         await using var cmd=new SqlCommand("UPDATE JWImporterSettings SET SettingValue=@v,UpdatedAt=GETDATE(),UpdatedBy=@u WHERE SettingKey=N'Import.NewProductOrder'",cn);
         cmd.Parameters.AddWithValue("@v",enabled?"1":"0");cmd.Parameters.AddWithValue("@u",int.Parse(EmployeeNumber));
         await cmd.ExecuteNonQueryAsync(token);ImportNewProductOrder=enabled;
@@ -94,8 +94,8 @@ public partial class MainViewModel : ObservableObject
         IsBusy = true;
         try
         {
-            await using var connection = await bkw.CreateConnectionAsync(_connectionParameters, cancellationToken);
-            var deleted = await bky.UndoAsync(connection, CurrentPlan, [.. ImportedRows], cancellationToken);
+            await using var connection = await _connectionFactory.CreateConnectionAsync(_connectionParameters, cancellationToken);
+            var deleted = await _importService.UndoAsync(connection, CurrentPlan, [.. ImportedRows], cancellationToken);
             CanUndoLastImport = false;
             CurrentFileImported = false;
             ImportedRows.Clear();
@@ -168,7 +168,7 @@ public partial class MainViewModel : ObservableObject
     public async Task BackupRegistrationAsync(CancellationToken token = default)
     {
         if (_connectionParameters is null) throw new InvalidOperationException("数据库未连接。");
-        await using var cn = await bkw.CreateConnectionAsync(_connectionParameters, token);
+        await using var cn = await _connectionFactory.CreateConnectionAsync(_connectionParameters, token);
         await using var tx = await cn.BeginTransactionAsync(token);
         try
         {
@@ -197,7 +197,7 @@ public partial class MainViewModel : ObservableObject
     public async Task LoadExternalDataAsync(CancellationToken token = default)
     {
         if (_connectionParameters is null) return;
-        await using var cn=await bkw.CreateConnectionAsync(_connectionParameters,token);
+        await using var cn=await _connectionFactory.CreateConnectionAsync(_connectionParameters,token);
         var sql=cn.IsLegacy?"SELECT name FROM dbo.sysobjects WHERE xtype='U' AND name NOT LIKE '[_]%' ORDER BY name":"SELECT name FROM sys.tables WHERE name NOT LIKE '[_]%' ORDER BY name";
         var tables=new List<string>();await using(var cmd=new SqlCommand(sql,cn)){await using var rd=await cmd.ExecuteReaderAsync(token);while(await rd.ReadAsync(token)){var name=Convert.ToString(rd.GetValue(0))?.Trim();if(!string.IsNullOrEmpty(name))tables.Add(name!);}}
         DatabaseTables.ReplaceRange(tables);
@@ -218,7 +218,7 @@ public partial class MainViewModel : ObservableObject
     public async Task ReindexTableAsync(string table,CancellationToken token=default)
     {
         if(_connectionParameters is null||!DatabaseTables.Contains(table))throw new InvalidOperationException("请选择有效数据表。");
-        await using var cn=await bkw.CreateConnectionAsync(_connectionParameters,token);
+        await using var cn=await _connectionFactory.CreateConnectionAsync(_connectionParameters,token);
         await using var cmd=new SqlCommand("DBCC DBREINDEX([" + table.Replace("]","]]") + "])",cn){CommandTimeout=300};
         await cmd.ExecuteNonQueryAsync(token);StatusMessage="数据表 "+table+" 索引整理完成。";
     }

@@ -21,10 +21,8 @@ public partial class MainViewModel : ObservableObject
     private UserSettingsStore _settingsStore;
     private IUpdateService _updateService;
     private ISolnetixConnectionFactory SolnetixDiscoveryService => _connectionFactory;
-    private ISolnetixConnectionFactory bkw => _connectionFactory;
     private IEmployeeLoginService SolnetixLookupService => _loginService;
     private IBasicDataImportService SolnetixImportService => _importService;
-    private IBasicDataImportService bky => _importService;
     private IImportFileReader ExcelImportReader => _fileReader;
     private UserSettingsStore LocalSettingsStore => _settingsStore;
     private int _ipScanRunning;

@@ -66,7 +66,7 @@ public partial class MainViewModel
 		CancellationToken token = default)
 	{
 		if (_connectionParameters is null) throw new InvalidOperationException("数据库未连接。");
-		await using var cn = await bkw.CreateConnectionAsync(_connectionParameters, token);
+		await using var cn = await _connectionFactory.CreateConnectionAsync(_connectionParameters, token);
 		string typeWhere = splitParentsOnly
 			? "[sx#] IN (SELECT [hmh] FROM [spcfb] WHERE [hzh]>200000000)"
 			: splitCandidatesOnly
@@ -90,7 +90,7 @@ public partial class MainViewModel
 	public async Task<IReadOnlyList<PackagingProduct>> LoadSplitChildrenAsync(long parentCode, CancellationToken token = default)
 	{
 		if (_connectionParameters is null) throw new InvalidOperationException("数据库未连接。");
-		await using var cn = await bkw.CreateConnectionAsync(_connectionParameters, token);
+		await using var cn = await _connectionFactory.CreateConnectionAsync(_connectionParameters, token);
 		const string sql=
 			"SELECT [sx#],RTRIM([tm]),RTRIM([na]),RTRIM([gg]),[htj],[lsj],[hs] FROM [jsptab] WHERE [sx#] IN(SELECT [hzh] FROM [spcfb] WHERE [hmh]=@p) ORDER BY [sx#]";
 		await using var cmd=new SqlCommand(sql,cn); cmd.Parameters.AddWithValue("@p",parentCode);
@@ -104,7 +104,7 @@ public partial class MainViewModel
 		if (string.IsNullOrWhiteSpace(parentBarcode)||string.IsNullOrWhiteSpace(childBarcode)) throw new InvalidOperationException("请输入母条码和子条码。");
 		if (parentBarcode.Trim()==childBarcode.Trim()) throw new InvalidOperationException("母条码和子条码不能相同。");
 		if (quantity<=0||quantity>100) throw new InvalidOperationException("包内量必须大于0且不能超过100。");
-		await using var cn=await bkw.CreateConnectionAsync(_connectionParameters,token);
+		await using var cn=await _connectionFactory.CreateConnectionAsync(_connectionParameters,token);
 		await using var tx=await cn.BeginTransactionAsync(token);
 		try
 		{
@@ -140,7 +140,7 @@ public partial class MainViewModel
 		if (parent.ProductCode == child.ProductCode) throw new InvalidOperationException("母商品和子商品不能相同。");
 		if (child.ProductCode > 200000000) throw new InvalidOperationException("该商品已经是拆分子商品。");
 		long newChildCode = 200000000 + child.ProductCode;
-		await using var cn = await bkw.CreateConnectionAsync(_connectionParameters, token);
+		await using var cn = await _connectionFactory.CreateConnectionAsync(_connectionParameters, token);
 		await using var tx = await cn.BeginTransactionAsync(token);
 		try
 		{
@@ -172,7 +172,7 @@ public partial class MainViewModel
 	{
 		if (_connectionParameters is null) throw new InvalidOperationException("数据库未连接。");
 		if (childCode < 200000000) throw new InvalidOperationException("所选商品不是拆分子商品。");
-		await using var cn = await bkw.CreateConnectionAsync(_connectionParameters, token);
+		await using var cn = await _connectionFactory.CreateConnectionAsync(_connectionParameters, token);
 		await using var tx = await cn.BeginTransactionAsync(token);
 		try
 		{
@@ -239,10 +239,10 @@ public partial class MainViewModel
 		IsBusy = true;
 		try
 		{
-			await using var connection = await bkw.CreateConnectionAsync(
+			await using var connection = await _connectionFactory.CreateConnectionAsync(
 				_connectionParameters,
 				cancellationToken);
-			StatusMessage = await bky.ProcessPricesAsync(
+			StatusMessage = await _importService.ProcessPricesAsync(
 				connection,
 				ProcessRetailPrice,
 				ProcessMemberPrice,
