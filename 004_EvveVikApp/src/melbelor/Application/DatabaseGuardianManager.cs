@@ -494,7 +494,7 @@ internal static partial class DatabaseGuardianManager
             try
             {
                 var result = RunSc(new[] { "delete", "LanletoSolnetixDatabaseGuardian" }, throwOnError: false);
-                if (result.ExitCode != 0 && !ContainsServiceError(result.Output, 1060))
+                if (result.ExitCode != 0 && !ContainsServiceError(result.Output, ErrorServiceDoesNotExist))
                 {
                     throw new InvalidOperationException(result.Output.Trim());
                 }
