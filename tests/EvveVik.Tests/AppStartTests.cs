@@ -46,7 +46,7 @@ public class AppStartTests
         await File.WriteAllTextAsync(file, "苹果 5.00");
         await a.SendTextAsync(b.SelfId, "你好");
         await a.SendFileAsync(b.SelfId, file);
-        await WaitUntilAsync(() => b.Messages.Count == 2);
+        await WaitUntilAsync(() => b.Messages.Count == 2 && Volatile.Read(ref unread) == 2);
 
         var messages = b.Messages.OrderBy(x => x.Kind).ToArray();
         Assert.All(messages, x => Assert.True(x.Incoming));
@@ -54,7 +54,6 @@ public class AppStartTests
         Assert.Equal("价目表.txt", messages[0].FileName);
         Assert.Equal("苹果 5.00", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(messages[0].FileData)));
         Assert.Equal("你好", messages[1].Text);
-        Assert.Equal(2, Volatile.Read(ref unread));
         b.MarkRead();
         Assert.Equal(0, b.UnreadCount);
 
