@@ -303,12 +303,7 @@ public partial class PackagingWindow : Window
         if (Path.GetExtension(path).Equals(".csv", StringComparison.OrdinalIgnoreCase))
         {
             table = new DataTable(); table.Columns.Add("A"); table.Columns.Add("B"); table.Columns.Add("C");
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            var bytes = File.ReadAllBytes(path);
-            Encoding encoding;
-            try { new UTF8Encoding(false, true).GetString(bytes); encoding = Encoding.UTF8; }
-            catch (DecoderFallbackException) { encoding = Encoding.GetEncoding("GB18030"); }
-            foreach (var line in File.ReadAllLines(path, encoding))
+            foreach (var line in EvveVik.Infrastructure.Data.Excel.ImportFileReader.ReadTextLines(File.ReadAllBytes(path)))
             {
                 var parts = line.Split(','); var row = table.NewRow();
                 for (int i = 0; i < Math.Min(3, parts.Length); i++) row[i] = parts[i].Trim('"', ' ');

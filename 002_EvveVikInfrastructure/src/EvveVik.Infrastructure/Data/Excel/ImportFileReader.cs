@@ -89,14 +89,9 @@ public sealed class ImportFileReader : IImportFileReader
 
     private static async Task<DataTable> ReadCsvAsync(string path, CancellationToken token)
     {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        var bytes = await File.ReadAllBytesAsync(path, token);
-        Encoding encoding;
-        try { new UTF8Encoding(false, true).GetString(bytes); encoding = Encoding.UTF8; }
-        catch (DecoderFallbackException) { encoding = Encoding.GetEncoding("GB18030"); }
-        var lines = await File.ReadAllLinesAsync(path, encoding, token);
+        var lines = ReadTextLines(await File.ReadAllBytesAsync(path, token));
         var table = new DataTable();
-        if (lines.Length == 0) return table;
+        if (lines.Count == 0) return table;
         foreach (var h in ParseCsv(lines[0])) table.Columns.Add(Normalize(h));
         foreach (var line in lines.Skip(1))
         {
@@ -105,6 +100,19 @@ public sealed class ImportFileReader : IImportFileReader
             table.Rows.Add(row);
         }
         return table;
+    }
+
+    /// <summary>CSV 等文本按 UTF-8 读；不是合法 UTF-8 时按旧版中文代码页 GB18030 读（表格软件导出的 CSV 常是这样）。</summary>
+    public static List<string> ReadTextLines(byte[] bytes)
+    {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        Encoding encoding;
+        try { new UTF8Encoding(false, true).GetString(bytes); encoding = Encoding.UTF8; }
+        catch (DecoderFallbackException) { encoding = Encoding.GetEncoding("GB18030"); }
+        using var reader = new StreamReader(new MemoryStream(bytes), encoding);
+        var lines = new List<string>();
+        while (reader.ReadLine() is { } line) lines.Add(line);
+        return lines;
     }
 
     private static List<string> ParseCsv(string line)
