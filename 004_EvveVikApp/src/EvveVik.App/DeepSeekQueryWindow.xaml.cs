@@ -700,8 +700,6 @@ public partial class DeepSeekQueryWindow : Window
         _provider = provider;
         SaveProviderPreference();
         _internalMode = false;
-        _uploading = false;
-        _asking = false;
         _savedHash = _savedConversation = string.Empty;
         ManualUpdateButton.Visibility = Visibility.Collapsed;
         Browser.Visibility = Visibility.Visible;
