@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using EvveVik.Application.DTOs;
 using EvveVik.Infrastructure.Update;
@@ -24,7 +25,7 @@ public class UpdateServiceTests
     }
 
     [Fact]
-    public async Task DownloadWithAWrongSha256IsRefused()
+    public async Task DownloadWithAWrongSha256OrWithoutReleaseAuthorizationIsRefused()
     {
         using var server = LoopbackServer.Start(_ => new byte[200_000]);
         var progress = new List<int>();
@@ -34,6 +35,11 @@ public class UpdateServiceTests
             Service(true, server.Url).DownloadAndInstallAsync(manifest, new SynchronousProgress(progress.Add)));
         Assert.Contains("SHA-256", error.Message);
         Assert.Equal(100, progress.Last());
+
+        // 哈希对得上但清单没有发布授权签名：正在运行的程序不启动下载的文件
+        var unsigned = manifest with { Sha256 = Convert.ToHexString(SHA256.HashData(new byte[200_000])) };
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => Service(true, server.Url).DownloadAndInstallAsync(unsigned));
+        Assert.Contains("发布授权", refused.Message);
     }
 
     private static UpdateService Service(bool enabled, string url) => new(new ConfigurationBuilder()

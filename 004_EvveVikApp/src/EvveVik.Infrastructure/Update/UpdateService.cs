@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using EvveVik.App;
+using EvveVik.Application.DatabaseGuardian;
 using EvveVik.Application.DTOs;
 using EvveVik.Application.Interfaces;
 using Microsoft.Extensions.Configuration;
@@ -10,7 +11,7 @@ namespace EvveVik.Infrastructure.Update;
 
 /// <summary>
 /// 自动更新：按 Update:ManifestUrl 读取更新清单，版本更高才提示；
-/// 下载新程序并核对 SHA-256，写好 SelfUpdateRequest 后以 --apply-self-update 交给新程序替换旧程序。
+/// 下载新程序并核对 SHA-256 和发布授权签名，写好 SelfUpdateRequest 后以 --apply-self-update 交给新程序替换旧程序。
 /// 它编进程序自身的项目，因为 SelfUpdateRequest 是程序内部类型。
 /// </summary>
 public sealed class UpdateService(IConfiguration configuration) : IUpdateService
@@ -68,6 +69,8 @@ public sealed class UpdateService(IConfiguration configuration) : IUpdateService
             File.Delete(package);
             throw new InvalidOperationException("下载的更新文件校验失败（SHA-256 不一致），已放弃安装。");
         }
+        // 启动下载的程序之前，由正在运行的程序核验发布授权：签名须绑定这个文件，序号不低于清单的发布序号
+        DatabaseGuardianReleaseAuthorizationVerifier.VerifyProductionCandidate(package, manifest.SignedEnvelope ?? string.Empty, manifest.Sequence);
 
         var request = new SelfUpdateRequest(
             1,
