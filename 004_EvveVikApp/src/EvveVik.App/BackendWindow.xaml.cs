@@ -234,6 +234,7 @@ public partial class BackendWindow : Window
             cmd.Parameters.AddWithValue("@value",field=="分类码"?long.Parse(value,System.Globalization.CultureInfo.InvariantCulture):value);
             cmd.Parameters.AddWithValue("@oldCode",long.Parse(row.Code,System.Globalization.CultureInfo.InvariantCulture));
             if(await cmd.ExecuteNonQueryAsync()!=1)throw new InvalidOperationException("分类已被其他操作修改，请刷新后重试。");
+            if(field=="分类码"){await using var products=new SqlCommand("UPDATE jsptab SET dl=@newCode WHERE dl=@oldCode",cn,tx);products.Parameters.AddWithValue("@newCode",long.Parse(value,System.Globalization.CultureInfo.InvariantCulture));products.Parameters.AddWithValue("@oldCode",long.Parse(row.Code,System.Globalization.CultureInfo.InvariantCulture));await products.ExecuteNonQueryAsync();}
             await tx.CommitAsync();
         }
         catch(Exception ex){MessageBox.Show(ex.Message,"修改失败",MessageBoxButton.OK,MessageBoxImage.Error);}
