@@ -9,7 +9,7 @@ namespace EvveVik.App;
 
 public sealed partial class ProductDataCenterService
 {
-    private const string BaseUrl = "http://product-center.example:18888/jxc/solnetix/product-center";
+    private const string BaseUrl = "https://product-center.example:18888/jxc/solnetix/product-center";
 
     public async Task<CustomerRegion> LoadRegionAsync(SqlConnection cn, CancellationToken token = default)
         => (await LoadRegionStateAsync(cn, token)).Region;

@@ -12,7 +12,7 @@ namespace EvveVik.App;
 /// <summary>jlqtab 商品目录的备份上传、下载与整套替换。</summary>
 sealed class CategoryBackupService
 {
-    const string BaseUrl = "http://platform.example:18888/jxc";
+    const string BaseUrl = "https://platform.example:18888/jxc";
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
 
     public async Task<CategoryBackupPreview> ReadPreviewAsync(SqlConnection cn, string databaseId, long customerId, string customerName, int storeNumber, string storeName, string uploadedBy, string note, CancellationToken token = default)

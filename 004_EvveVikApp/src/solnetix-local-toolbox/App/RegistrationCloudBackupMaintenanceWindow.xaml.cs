@@ -11,7 +11,7 @@ namespace EvveVik.App;
 
 public partial class RegistrationCloudBackupMaintenanceWindow : Window
 {
-    private const string BaseUrl = "http://platform.example:18888/jxc";
+    private const string BaseUrl = "https://platform.example:18888/jxc";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
     private readonly SalesPlatformSession _session;
     private bool _busy;

@@ -12,7 +12,7 @@ namespace EvveVik.App;
 
 internal sealed class RegistrationCloudBackupService
 {
-    private const string UploadUrl = "http://platform.example:18888/jxc/solnetix/registration-backups/upload";
+    private const string UploadUrl = "https://platform.example:18888/jxc/solnetix/registration-backups/upload";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
 
     public async Task<string> UploadAsync(SqlConnection cn, string databaseId, string customerName, int storeNumber,
