@@ -318,7 +318,7 @@ internal static class DatabaseMaintenanceService
     {
         ValidateName(database);
         await using var cn = await vm.OpenCurrentConnectionAsync(token);
-        var sql = "USE [" + database + "]; SELECT name,filename,CASE WHEN (status & 64)=64 THEN '日志' ELSE '数据' END,size,ISNULL(FILEPROPERTY(name,'SpaceUsed'),0) FROM sysfiles ORDER BY CASE WHEN (status & 64)=64 THEN 1 ELSE 0 END,name";
+        var sql = "USE [" + database + "]; SELECT RTRIM(name),RTRIM(filename),CASE WHEN (status & 64)=64 THEN '日志' ELSE '数据' END,size,ISNULL(FILEPROPERTY(name,'SpaceUsed'),0) FROM sysfiles ORDER BY CASE WHEN (status & 64)=64 THEN 1 ELSE 0 END,name";
         await using var cmd = new SqlCommand(sql, cn) { CommandTimeout = 60 };
         var result = new List<DatabaseFileInfo>();
         await using var reader = await cmd.ExecuteReaderAsync(token);
