@@ -162,7 +162,7 @@ public sealed class AfterSalesCustomerBindingService
             ["customerId"] = customer.CustomerId.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["customerName"] = customer.Name
         });
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://sales-platform.example:18888/jxc/solnetix/customer-binding") { Content = content };
+        using var request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + "/solnetix/customer-binding") { Content = content };
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.Token);
         using var response = await Http.SendAsync(request, token);
         var text = await response.Content.ReadAsStringAsync(token);
